@@ -9,7 +9,7 @@ using System.Windows.Shapes;
 
 namespace FENDANIX {
     internal class Btn : Border {
-        public Btn(string text, bool primary) {
+        public Btn(string text, bool primary = false) {
             wasPrimary = primary;
             normal = primary ? Ui.White : Ui.Glass;
             hover = primary ? Ui.CreamHover : Ui.SelectedGlass;
@@ -161,7 +161,7 @@ namespace FENDANIX {
         Brush focusEdge = Ui.White;
         public string Sub {
             get { return sub.Text; }
-            set { sub.Text = value ?? ""; subPill.Visibility = Visibility.Collapsed; AutomationProperties.SetHelpText(this, sub.Text); }
+            set { sub.Text = value ?? ""; subPill.Visibility = sub.Text == "" ? Visibility.Collapsed : Visibility.Visible; AutomationProperties.SetHelpText(this, sub.Text); }
         }
         readonly Canvas shineHost = new Canvas { IsHitTestVisible = false, ClipToBounds = true, Visibility = Visibility.Collapsed };
         readonly Rectangle shine = new Rectangle();

@@ -265,6 +265,10 @@ namespace FENDANIX
             }
         }
 
+        // The shell's link object; it is used through IShellLinkW and IPersistFile
+        [ComImport, Guid("00021401-0000-0000-C000-000000000046")]
+        class ShellLink { }
+
         // The methods of IShellLinkW in their declared order, up to SetPath
         [ComImport, Guid("000214F9-0000-0000-C000-000000000046"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
         interface IShellLinkW

@@ -3,6 +3,15 @@ using System.Windows.Threading;
 
 namespace FENDANIX
 {
+    /// <summary>A friends backend: FENDANIX's (Tb21Social) or TB22's (Tb22Social), the same contract.</summary>
+    public interface ISocialApi
+    {
+        ApiResult Snapshot();
+        ApiResult Events(string revision, bool away);
+        ApiResult Search(string query);
+        ApiResult Command(string action, System.Collections.Generic.Dictionary<string, object> body);
+    }
+
     // Live transport over the launcher's API.
     public sealed class Tb21Social : ISocialApi
     {

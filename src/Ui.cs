@@ -49,7 +49,7 @@ namespace FENDANIX {
   /// </summary>
   public static SolidColorBrush Two(string fendanix, string tb22) { SolidColorBrush b = new SolidColorBrush(Hex(Blue ? tb22 : fendanix)); themed.Add(Tuple.Create((Animatable)b, SolidColorBrush.ColorProperty, Hex(fendanix), Hex(tb22))); return b; }
   public static GradientStop Stop(string fendanix, string tb22, double at) { GradientStop s = new GradientStop(Hex(Blue ? tb22 : fendanix), at); themed.Add(Tuple.Create((Animatable)s, GradientStop.ColorProperty, Hex(fendanix), Hex(tb22))); return s; }
-  public static LinearGradientBrush Two(string from21, string from22, string to21, string to22, double angle) { return new LinearGradientBrush(new GradientStopCollection { Stop(from21, from22, 0), Stop(to21, to22, 1) }, angle); }
+  public static LinearGradientBrush Two(string from21, string from22, string to21, string to22, double angle = 0) { return new LinearGradientBrush(new GradientStopCollection { Stop(from21, from22, 0), Stop(to21, to22, 1) }, angle); }
   /// <summary>
   /// Registers an existing animatable property for theme switching and sets it to the current
   /// mode's colour right away. The property must hold a Color, because Tint writes Color values and
@@ -221,7 +221,7 @@ namespace FENDANIX {
     TextBlock t = T(text, 11.5, color, false); t.TextWrapping = TextWrapping.NoWrap;
     return new Border { Child = t, Padding = Th(7, 1, 7, 2), Margin = Th(7, 0, 0, 0), CornerRadius = new CornerRadius(4), Background = fill, VerticalAlignment = VerticalAlignment.Center };
   }
-  public static TextBlock T(string text, double size, Brush color, bool bold) {
+  public static TextBlock T(string text, double size, Brush color, bool bold = false) {
     return new TextBlock { Text = text, FontSize = size, Foreground = color, FontWeight = bold ? FontWeights.SemiBold : FontWeights.Normal, TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center };
   }
   public static void Crisp(DependencyObject root) {
