@@ -1,13 +1,31 @@
 namespace FENDANIX.Tests;
 
-using System.IO;
 using Xunit;
 
 public class CoreTests
 {
     [Fact]
-    public void DataFolderIsTheTestOverride()
+    public void ServerSettingsAreReadFromIniText()
     {
-        Assert.StartsWith(TestData.Root, Paths.DataDir);
+        const string plain = "; comment\nhost = 127.0.0.1\r\nport=20443\n";
+        const string sectioned = "# comment\n[server]\nhost = api.example.test\nport = 1\npin_sha256 = AB\n[other]\nhost = x\n";
+        Assert.Equal("127.0.0.1", Ini.Get(plain, "host"));
+        Assert.Equal("20443", Ini.Get(plain, "port"));
+        Assert.Equal("api.example.test", Ini.Get(sectioned, "host"));
+        Assert.Equal("x", Ini.Get(sectioned, "other", "host"));
+        Assert.Equal("", Ini.Get(plain, "pin_sha256"));
+        Assert.Equal("", Ini.Get(sectioned, "server", "world_port"));
+        // SelfTest stops at once when the ini names no server.
+        var lines = SelfTest.Run("world_port = 20054\n");
+        Assert.Equal("fail", Assert.Single(lines).State);
+    }
+
+    [Fact]
+    public void SettingIsKeptAcrossLoad()
+    {
+        Config.Set("park", "park-2");
+        Config.Load();
+        Assert.Equal("park-2", Config.Get("park", "auto"));
+        Assert.Equal("auto", Config.Get("never_set", "auto"));
     }
 }
