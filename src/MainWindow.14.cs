@@ -53,6 +53,20 @@ namespace FENDANIX
         static readonly System.Windows.Media.Geometry RepRim = System.Windows.Media.Geometry.Parse("M12,3.9 L18.8,6.2 L18.8,11 C18.8,15.3 15.9,18.4 12,20 C8.1,18.4 5.2,15.3 5.2,11 L5.2,6.2 Z");
         static readonly System.Windows.Media.Geometry RepStar = System.Windows.Media.Geometry.Parse("M12,7.5 L13.18,10.68 L16.57,10.82 L13.9,12.92 L14.82,16.18 L12,14.3 L9.18,16.18 L10.1,12.92 L7.43,10.82 L10.82,10.68 Z");
 
+        // The grade's shield in its two colours, starred above Rookie; null for a level RepArt doesn't know.
+        static UIElement RepBadge(string level, double size)
+        {
+            int cell = RepArt.Index(level);
+            if (cell < 0) return null;
+            string[] grade = RepColours[cell / 3];
+            var shield = new Canvas { Width = 24, Height = 24 };
+            shield.Children.Add(new System.Windows.Shapes.Path { Data = RepShield,
+                Fill = new LinearGradientBrush((Color)ColorConverter.ConvertFromString(grade[1]), (Color)ColorConverter.ConvertFromString(grade[2]), 90) });
+            shield.Children.Add(new System.Windows.Shapes.Path { Data = RepRim, Stroke = Ui.B(grade[1]), StrokeThickness = 1 });
+            if (cell >= 3) shield.Children.Add(new System.Windows.Shapes.Path { Data = RepStar, Fill = Ui.B(grade[1]) });
+            return new Viewbox { Width = size, Height = size, Child = shield };
+        }
+
 
         static readonly Brush RailFill = Ui.Two(
             "#F7180A09", "#F7091626", "#F70B0707", "#F7050A10", 90);

@@ -157,7 +157,7 @@ namespace FENDANIX {
       if (fresh && s == Servers) ArriveRows();
     }
 
-    void Say(string text, bool good) {
+    void Say(string text, bool good = false) {
       // While queued, the message goes to the queue note instead.
       if (step == Play && queued) {
         queueNote.Text = text == "" ? QueueKeep : text;

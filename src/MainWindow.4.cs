@@ -415,7 +415,7 @@ internal partial class MainWindow : Window {
 
     async void SelectPark(string id)
     {
-        if (queueBusy || playBusy || closed || id == selectedServer)
+        if (queueBusy || playBusy || closed || id == selectedServer && parkSelectionExplicit)
         {
             return;
         }
@@ -766,7 +766,7 @@ internal partial class MainWindow : Window {
             }
             // The request runs on the ticket of the platform it was queued for.
             var server = queueServer;
-            var result = await Task.Run(() => Api.Play(g.Store, server));
+            var result = await Task.Run(() => Api.PreparePlay(g.Dir, () => !queued || closed || epoch != queueEpoch, server));
             if (!queued || closed || epoch != queueEpoch)
             {
                 return;

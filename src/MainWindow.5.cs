@@ -82,7 +82,7 @@ namespace FENDANIX {
             } catch { /* nothing to open */ }
         }
 
-        Border SettingRow(string name, string note, string button, Action click, bool danger) {
+        Border SettingRow(string name, string note, string button, Action click, bool danger = false) {
             Btn b; return SettingRow(name, note, button, click, danger, out b);
         }
 

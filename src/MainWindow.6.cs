@@ -68,6 +68,13 @@ namespace FENDANIX
             RefreshParkPicker();
         }
 
+        // Each park takes the ping measured for its host, or -1 when there is none.
+        void ApplyPings()
+        {
+            if (live == null || live.Servers == null) return;
+            foreach (var p in live.Servers) p.Ping = pings.TryGetValue(p.Host.ToLowerInvariant(), out int ms) ? ms : -1;
+        }
+
         async void CheckServer()
         {
             if (closed || queued || queueBusy || serverBusy || roleBusy || signInBusy || playBusy || WindowState == WindowState.Minimized) return;

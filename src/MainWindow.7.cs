@@ -231,13 +231,13 @@ namespace FENDANIX
             // A null Text is treated as empty, so the EndsWith and StartsWith checks never run on
             // null.
             var raw = srvText.Text ?? "";
-            // The raw status text is reduced to a short word. "FENDANIX is " is 8 characters long, so
-            // raw[8] is the first character after that prefix. For example, "FENDANIX is down" becomes
-            // "Down". The Length > 8 check keeps raw[8] in range when nothing follows the prefix.
+            // The raw status text is reduced to a short word. "FENDANIX is " is 12 characters long, so
+            // raw[12] is the first character after that prefix. For example, "FENDANIX is down" becomes
+            // "Down". The Length > 12 check keeps raw[12] in range when nothing follows the prefix.
             // Any text that matches no rule is shown unchanged.
             var wordDot = raw.EndsWith(" online") ? "Online" : raw.EndsWith(" offline") ? "Offline"
                 : raw == "Checking server" ? "Checking"
-                : raw.StartsWith("FENDANIX is ") && raw.Length > 8 ? char.ToUpperInvariant(raw[8]) + raw.Substring(9)
+                : raw.StartsWith("FENDANIX is ") && raw.Length > 12 ? char.ToUpperInvariant(raw[12]) + raw.Substring(13)
                 : raw;
             railState.Text = wordDot;
             railState.Foreground = srvDot.Fill;

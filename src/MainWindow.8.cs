@@ -79,6 +79,68 @@ namespace FENDANIX
             card.Focusable = true; card.Focus();              // into the card
         }
 
+        // The chip's menu: the Discord banner, the display name, Steam sign-in and sign out.
+        private void OpenAccountMenu()
+        {
+            if (accountOpen) { CloseAccount(); return; }
+            var banner = new Border { Height = 84, Background = BannerLook() };
+            ShowDiscordBanner(banner);
+            var list = new StackPanel { Margin = Ui.Th(16, 12, 16, 16) };
+            list.Children.Add(Ui.H(chipName.Text, 16, Ui.White));
+            list.Children.Add(Ui.T(chipRole.Text, 12.5, Ui.Sub));
+            var note = Ui.T("", 12.5, Ui.Sub);
+            if (live != null && live.Account != null)
+            {
+                var field = new TextBox { Text = live.Account.Name, FontSize = 14, Padding = new Thickness(8, 7, 8, 7), MaxLength = 16,
+                    Background = Ui.SoftGlass, Foreground = Ui.White, CaretBrush = Ui.White, BorderBrush = Ui.Control, Margin = Ui.Th(0, 12, 0, 6) };
+                AutomationProperties.SetName(field, "Display name");
+                var save = new Btn("Change name") { HorizontalAlignment = HorizontalAlignment.Left };
+                save.Click = async () => {
+                    if (nameBusy) return;
+                    nameBusy = true; save.Busy = true;
+                    string wanted = field.Text.Trim();
+                    SignInResult r;
+                    try { r = await System.Threading.Tasks.Task.Run(() => setName(wanted)); }
+                    finally { nameBusy = false; save.Busy = false; }
+                    if (closed) return;
+                    if (r.Status != null) ApplyStatus(r.Status);
+                    note.Text = r.Error ?? "Name changed. The game uses it from your next Play.";
+                    note.Foreground = r.Error == null ? Ui.Sub : Ui.Bad;
+                };
+                list.Children.Add(field);
+                list.Children.Add(save);
+            }
+            if (game != null && game.Store == "steam" && (live == null || live.Platform != "steam"))
+            {
+                var steam = new Btn("Sign in with Steam", true) { HorizontalAlignment = HorizontalAlignment.Left, Margin = Ui.Th(0, 12, 0, 0) };
+                var mine = token;
+                steam.Click = async () => {
+                    if (signInBusy || roleBusy) return;
+                    signInBusy = true; steam.Busy = true;
+                    note.Text = "Finish on the Steam page that opened in your browser."; note.Foreground = Ui.Sub;
+                    SignInResult r;
+                    try { r = await System.Threading.Tasks.Task.Run(() => Api.SteamSignIn(() => mine != token || !accountOpen)); }
+                    finally { signInBusy = false; steam.Busy = false; }
+                    if (closed) return;
+                    if (r.Status != null) ApplyStatus(r.Status);
+                    note.Text = r.Error ?? "Signed in with Steam.";
+                    note.Foreground = r.Error == null ? Ui.Sub : Ui.Bad;
+                };
+                list.Children.Add(steam);
+            }
+            if (live != null && live.SignedIn)
+            {
+                var signOut = new Btn("Sign out") { HorizontalAlignment = HorizontalAlignment.Left, Margin = Ui.Th(0, 12, 0, 0) };
+                signOut.Click = () => { CloseAccount(); DoSignOut(); };
+                list.Children.Add(signOut);
+            }
+            list.Children.Add(note);
+            var body = new StackPanel { Width = 300 };
+            body.Children.Add(banner);
+            body.Children.Add(list);
+            ShowAccount(body);
+        }
+
         private void CloseAccount()                           // animated, for the popover dismissals
         {
             // Guards against a second dismissal (a click and Escape together) running the close

@@ -29,7 +29,7 @@ internal partial class MainWindow : Window
     /// </summary>
     const int Account = 0, Find = 1, Install = 2, Test = 3, Pad = 4, Play = 5;
     const int Support = 6, Friends = 7, Membership = 8, Settings = 9, Servers = 11;
-    const int Quarirel = 12, Tb22Friends = 13;
+    const int Quarirel = 12, Tb22 = Quarirel, Tb22Friends = 13;
     const string Tb22Discord = "https://discord.gg/quarirel";
 
     int step;
