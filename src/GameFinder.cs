@@ -52,7 +52,7 @@ public static class GameFinder
         // Both layouts: "path" "D:\\Lib" inside numbered blocks, or the older "1" "D:\\Lib".
         var listed = Regex.Matches(Read(Path.Combine(steam, "steamapps", "libraryfolders.vdf")), "\"(?:path|\\d+)\"\\s+\"([^\"]+)\"")
             .Cast<Match>().Select(m => m.Groups[1].Value.Replace(@"\\", @"\"));
-        return new[] { steam }.Concat(listed).Where(Directory.Exists);
+        return new[] { steam }.Concat(listed).Where(p => Path.IsPathRooted(p) && Directory.Exists(p));
     }
 
     public static List<GameInstall> FindAll()
