@@ -49,7 +49,7 @@ public static class GameFinder
         string steam = null;
         try { steam = Registry.GetValue(@"HKEY_CURRENT_USER\Software\Valve\Steam", "SteamPath", null) as string; } catch { }
         if (string.IsNullOrEmpty(steam)) return new string[0];
-        // Both layouts: "path" "D:\\Lib" inside numbered blocks, or the older "1" "D:\\Lib".
+        // Both layouts: "path" "D:\\Lib" inside numbered blocks, or the older "1" "D:\\Lib"; the app sizes the pattern also catches are no rooted folders.
         var listed = Regex.Matches(Read(Path.Combine(steam, "steamapps", "libraryfolders.vdf")), "\"(?:path|\\d+)\"\\s+\"([^\"]+)\"")
             .Cast<Match>().Select(m => m.Groups[1].Value.Replace(@"\\", @"\"));
         return new[] { steam }.Concat(listed).Where(p => Path.IsPathRooted(p) && Directory.Exists(p));
