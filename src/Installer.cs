@@ -129,6 +129,10 @@ public static class Installer
             ("display_name", displayName),
             ("voice_relay", voiceRelay),
             ("voice_token", voiceToken),
+            // The in-game settings (Settings, "In game"), under their Config keys.
+            (VoiceMic.Key, VoiceMic.Get()), (VoiceTalk.Key, VoiceTalk.Get()), (VoiceVolume.Key, VoiceVolume.Get().ToString()),
+            (VoiceKeys.MuteKeyName, VoiceKeys.MuteKey()), (VoiceKeys.TalkerKeyName, VoiceKeys.TalkerKey()),
+            ("voice_corner_list", Config.Get("voice_corner_list", "1")), (GreenEffect.Key, GreenEffect.Get()),
         };
         try
         {

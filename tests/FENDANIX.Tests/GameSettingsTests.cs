@@ -1,5 +1,6 @@
 namespace FENDANIX.Tests;
 
+using System.IO;
 using Xunit;
 
 public class GameSettingsTests
@@ -26,5 +27,19 @@ public class GameSettingsTests
         Assert.Equal("game", GreenEffect.Get()); Assert.Equal("push", VoiceTalk.Get());
         Assert.Equal("none", VoiceKeys.MuteKey()); Assert.Equal("none", VoiceKeys.TalkerKey());
         Assert.Equal(100, VoiceVolume.Get());
+    }
+
+    [Fact]
+    public void TheGameGetsTheSettingsAtPlay()
+    {
+        GreenEffect.Set("off"); VoiceTalk.Set("open"); VoiceVolume.Set(40); VoiceKeys.SetMuteKey("F2");
+        VoiceKeys.SetTalkerKey("F3"); VoiceMic.Set("{mic}", "Mic"); Config.Set("voice_corner_list", "0");
+        string game = TestData.Folder("game");
+        Assert.True(Installer.SetTicketFile(game, "t.txt", "Name", "relay", "token"));
+        string text = File.ReadAllText(Path.Combine(game, Installer.TicketFileName));
+        Assert.Equal("off", Ini.Get(text, "green_effect")); Assert.Equal("open", Ini.Get(text, "voice_talk"));
+        Assert.Equal("40", Ini.Get(text, "voice_volume")); Assert.Equal("F2", Ini.Get(text, "voice_mute_key"));
+        Assert.Equal("F3", Ini.Get(text, "voice_talker_key")); Assert.Equal("{mic}", Ini.Get(text, "voice_mic"));
+        Assert.Equal("0", Ini.Get(text, "voice_corner_list"));
     }
 }
