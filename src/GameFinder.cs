@@ -44,7 +44,7 @@ public static class GameFinder
     }
 
     /// <summary>The Steam folder from the registry and the libraries its libraryfolders.vdf lists; none where it can't ask.</summary>
-    static IEnumerable<string> SteamLibraries()
+    internal static IEnumerable<string> SteamLibraries()
     {
         string steam = null;
         try { steam = Registry.GetValue(@"HKEY_CURRENT_USER\Software\Valve\Steam", "SteamPath", null) as string; } catch { }

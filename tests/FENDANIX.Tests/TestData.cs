@@ -1,3 +1,6 @@
+// The launcher's settings and payload folder are process-wide, so the test classes run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace FENDANIX.Tests;
 
 using System;
