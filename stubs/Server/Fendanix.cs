@@ -77,9 +77,10 @@ public static class Fendanix
         else { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); }
         r.S.State = Token(); r.S.Code = Token();
         string back = Uri.EscapeDataString("http://127.0.0.1:" + port + "/" + how);
-        _ = Task.Run(() => Browse(port, how == "discord" ? "/discord?code=" + r.S.Code + "&state=" + r.S.State
+        string target = how == "discord" ? "/discord?code=" + r.S.Code + "&state=" + r.S.State
             : "/steam?openid.mode=id_res&openid.claimed_id=" + Uri.EscapeDataString("https://steamcommunity.com/openid/id/7656119" + RandomNumberGenerator.GetInt32(1000000000, int.MaxValue))
-              + "&openid.response_nonce=" + r.S.Code + "&openid.return_to=" + back));
+              + "&openid.response_nonce=" + r.S.Code + "&openid.return_to=" + back;
+        _ = Task.Run(() => Browse(port, target));
         return how == "discord"
             ? new { url = "https://discord.com/oauth2/authorize?response_type=code&scope=identify&client_id=0&state=" + r.S.State + "&redirect_uri=" + back, port }
             : (object)new { url = "https://steamcommunity.com/openid/login?openid.mode=checkid_setup&openid.return_to=" + back };

@@ -112,13 +112,14 @@ public static class Program
         });
     }
 
+    /// <summary>Writes a reply; it is rendered under the Gate, as it may still read the state.</summary>
     static Task Write(HttpContext c, object o)
     {
         var reply = o as Reply;
-        c.Response.StatusCode = reply?.Status ?? 200;
         byte[] body = o as byte[];
+        c.Response.StatusCode = reply?.Status ?? 200;
         c.Response.ContentType = body != null ? "application/octet-stream" : "application/json";
-        body ??= JsonSerializer.SerializeToUtf8Bytes(reply != null ? reply.Body : o, Opts);
+        lock (Gate) body ??= JsonSerializer.SerializeToUtf8Bytes(reply != null ? reply.Body : o, Opts);
         c.Response.ContentLength = body.Length;
         return c.Response.Body.WriteAsync(body).AsTask();
     }
@@ -130,7 +131,8 @@ public static class Program
         {
             JsonObject body = null;
             try { body = await JsonNode.ParseAsync(c.Request.Body) as JsonObject; } catch (JsonException) { }
-            object o; lock (Gate) o = h(body ?? new JsonObject());
+            object o;
+            lock (Gate) o = h(body ?? new JsonObject());
             await Write(c, o);
         });
         string S(JsonObject b, string k) => b[k] is JsonValue v ? v.ToString() : "";
@@ -145,6 +147,8 @@ public static class Program
             : No(404, "no_park", "No such park."));
         // {platform?}: signs in every session that isn't yet, as a finished Discord (or Steam) sign-in would.
         Post("link", b => Done(() => { foreach (var s in Store.Sessions.Values) if (!s.P.Account) Fendanix.SignIn(s, S(b, "platform") == "steam" ? "steam" : "discord"); }));
+        // Forgets every session, as a restart of the real server does: the launcher's next call gets 401 no_session.
+        Post("forget", b => Done(() => Store.Sessions.Clear()));
         // TB22: from now on the unlock through the FENDANIX role is granted.
         Post("grant", b => Done(() => Tb22Api.Granted = true));
     }
