@@ -38,7 +38,7 @@ namespace FENDANIX
             this.open = open ?? (n =>
             {
                 var p = new NamedPipeClientStream(".", pipePrefix + n, PipeDirection.InOut, PipeOptions.Asynchronous);
-                try { p.Connect(200); return p; }
+                try { p.Connect(0); return p; }   // 0: one try, no spinning while Discord is closed
                 catch { p.Dispose(); throw; }
             });
         }
