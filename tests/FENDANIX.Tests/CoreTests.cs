@@ -1,5 +1,7 @@
 namespace FENDANIX.Tests;
 
+using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 
 public class CoreTests
@@ -27,5 +29,33 @@ public class CoreTests
         Config.Load();
         Assert.Equal("park-2", Config.Get("park", "auto"));
         Assert.Equal("auto", Config.Get("never_set", "auto"));
+    }
+}
+
+public class LauncherReportTests
+{
+    [Fact]
+    public void ReportGivesVersionStoreAndLastErrorsWithAddressesHidden()
+    {
+        LauncherLog.Error("park ping", new System.Exception("no answer from 203.0.113.7:20443"));
+        LauncherLog.Error("window", null);
+        string report = LauncherLog.Report("Steam");
+        Assert.Contains(typeof(Config).Assembly.GetName().Version.ToString(3), report);
+        Assert.Contains("Steam", report);
+        Assert.Contains("park ping", report);
+        Assert.Contains("[server]", report);
+        Assert.DoesNotContain("203.0.113.7", report);
+        Assert.Contains("window", report);
+    }
+
+    [Fact]
+    public void EveryResourceTheCodeLoadsIsEmbedded()
+    {
+        var embedded = typeof(Config).Assembly.GetManifestResourceNames();
+        var loaded = System.IO.Directory.GetFiles(System.IO.Path.Combine(StandIn.Root, "src"), "*.cs")
+            .SelectMany(f => Regex.Matches(System.IO.File.ReadAllText(f), "\"(ui-[a-z0-9-]+\\.(png|jpg)|tbhub\\.ico|presence\\.ini)\"").Cast<Match>())
+            .Select(m => m.Groups[1].Value).Concat(EmbeddedPayload.Names).Distinct().ToList();
+        Assert.True(loaded.Count > 10);
+        Assert.Empty(loaded.Except(embedded));
     }
 }

@@ -46,7 +46,7 @@ public sealed class StandIn : IDisposable
         ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
     }
 
-    static string Root
+    internal static string Root
     {
         get
         {
