@@ -8,6 +8,8 @@ using System.Reflection.Emit;
 using System.Security.Cryptography;
 using Xunit;
 
+// Api is configured once per process, so tests that point it at a stand-in share one collection and run one at a time.
+[Collection("Api")]
 public class UpdaterTests
 {
     /// <summary>An empty assembly with the given version, as the stand-in reads a release's version.</summary>
@@ -32,9 +34,9 @@ public class UpdaterTests
     {
         string dir = TestData.Folder("updates");
         string current = typeof(Updater).Assembly.GetName().Version.ToString(3);
-        using (var server = StandIn.Start("--updates", dir))
+        using (var server = new StandIn("--updates", dir))
         {
-            Api.Configure(server.Ini);
+            Api.Configure(server.IniText);
             Release(dir, current, 1);
             Assert.Null(Updater.Check());
             Release(dir, "0.9.0", 2);
