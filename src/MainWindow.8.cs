@@ -89,6 +89,13 @@ namespace FENDANIX
             list.Children.Add(Ui.H(chipName.Text, 16, Ui.White));
             list.Children.Add(Ui.T(chipRole.Text, 12.5, Ui.Sub));
             var note = Ui.T("", 12.5, Ui.Sub);
+            // A finished request: its status is applied and its outcome shown under the buttons.
+            Action<SignInResult, string> told = (r, done) => {
+                if (closed) return;
+                if (r.Status != null) ApplyStatus(r.Status);
+                note.Text = r.Error ?? done;
+                note.Foreground = r.Error == null ? Ui.Sub : Ui.Bad;
+            };
             if (live != null && live.Account != null)
             {
                 var field = new TextBox { Text = live.Account.Name, FontSize = 14, Padding = new Thickness(8, 7, 8, 7), MaxLength = 16,
@@ -102,10 +109,7 @@ namespace FENDANIX
                     SignInResult r;
                     try { r = await System.Threading.Tasks.Task.Run(() => setName(wanted)); }
                     finally { nameBusy = false; save.Busy = false; }
-                    if (closed) return;
-                    if (r.Status != null) ApplyStatus(r.Status);
-                    note.Text = r.Error ?? "Name changed. The game uses it from your next Play.";
-                    note.Foreground = r.Error == null ? Ui.Sub : Ui.Bad;
+                    told(r, "Name changed. The game uses it from your next Play.");
                 };
                 list.Children.Add(field);
                 list.Children.Add(save);
@@ -121,10 +125,7 @@ namespace FENDANIX
                     SignInResult r;
                     try { r = await System.Threading.Tasks.Task.Run(() => Api.SteamSignIn(() => mine != token || !accountOpen)); }
                     finally { signInBusy = false; steam.Busy = false; }
-                    if (closed) return;
-                    if (r.Status != null) ApplyStatus(r.Status);
-                    note.Text = r.Error ?? "Signed in with Steam.";
-                    note.Foreground = r.Error == null ? Ui.Sub : Ui.Bad;
+                    told(r, "Signed in with Steam.");
                 };
                 list.Children.Add(steam);
             }
