@@ -80,7 +80,7 @@ public class PresenceTests
     }
 
     [Fact]
-    public void Sends_the_activity_once_per_change_and_clears_it()
+    public void SendsTheActivityOncePerChangeAndClearsIt()
     {
         using var discord = new FakeDiscord();
         using var presence = new DiscordPresence(() => true, "discord-ipc-", discord.Open);
@@ -117,7 +117,7 @@ public class PresenceTests
     }
 
     [Fact]
-    public void Dry_run_logs_and_no_application_id_is_off()
+    public void DryRunLogsAndNoApplicationIdIsOff()
     {
         using var discord = new FakeDiscord();
         using var presence = new DiscordPresence(() => true, "discord-ipc-", discord.Open);
