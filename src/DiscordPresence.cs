@@ -43,7 +43,7 @@ namespace FENDANIX
             });
         }
 
-        public static long NowMs() { return (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds; }
+        public static long NowMs() { return Tb22Api.NowMs(); }
 
         public string Status
         {

@@ -19,11 +19,6 @@ public static class GameFinder
     // A folder as a key: full path, no trailing separator (the dictionaries ignore case).
     static string Key(string dir) => Path.GetFullPath(dir).TrimEnd('\\', '/');
 
-    static string Read(string path)
-    {
-        try { return File.ReadAllText(path); } catch { return ""; }
-    }
-
     /// <summary>Epic's install manifests: the game's folder to its app name.</summary>
     static Dictionary<string, string> EpicApps()
     {
@@ -34,7 +29,7 @@ public static class GameFinder
             foreach (string item in Directory.GetFiles(dir, "*.item"))
                 try
                 {
-                    var m = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(Read(item));
+                    var m = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(Installer.Read(item));
                     apps[Key(m["InstallLocation"].ToString())] = m["AppName"].ToString();
                 }
                 catch { }   // a manifest of another shape
@@ -50,7 +45,7 @@ public static class GameFinder
         try { steam = Registry.GetValue(@"HKEY_CURRENT_USER\Software\Valve\Steam", "SteamPath", null) as string; } catch { }
         if (string.IsNullOrEmpty(steam)) return new string[0];
         // Both layouts: "path" "D:\\Lib" inside numbered blocks, or the older "1" "D:\\Lib"; the app sizes the pattern also catches are no rooted folders.
-        var listed = Regex.Matches(Read(Path.Combine(steam, "steamapps", "libraryfolders.vdf")), "\"(?:path|\\d+)\"\\s+\"([^\"]+)\"")
+        var listed = Regex.Matches(Installer.Read(Path.Combine(steam, "steamapps", "libraryfolders.vdf")), "\"(?:path|\\d+)\"\\s+\"([^\"]+)\"")
             .Cast<Match>().Select(m => m.Groups[1].Value.Replace(@"\\", @"\"));
         return new[] { steam }.Concat(listed).Where(p => Path.IsPathRooted(p) && Directory.Exists(p));
     }
@@ -58,7 +53,7 @@ public static class GameFinder
     public static List<GameInstall> FindAll()
     {
         var steamDirs = SteamLibraries().Select(lib => Path.Combine(lib, "steamapps"))
-            .Select(apps => Regex.Match(Read(Path.Combine(apps, "appmanifest_" + SteamApp + ".acf")), "\"installdir\"\\s+\"([^\"]+)\"")
+            .Select(apps => Regex.Match(Installer.Read(Path.Combine(apps, "appmanifest_" + SteamApp + ".acf")), "\"installdir\"\\s+\"([^\"]+)\"")
                 is { Success: true } m ? Path.Combine(apps, "common", m.Groups[1].Value) : null);
         var epic = EpicApps();
         return epic.Keys.Concat(steamDirs).Where(d => d != null).Select(d => Make(d, epic)).Where(g => g != null)

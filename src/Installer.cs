@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 
 /// <summary>
 /// Puts the four payload files in the game folder and takes them out again. Each file there reads
@@ -19,16 +18,11 @@ public static class Installer
     /// <summary>The file SetTicketFile writes in the game folder for the game-side files.</summary>
     public const string TicketFileName = "fendanix.ticket.ini";
 
-    static readonly Dictionary<string, string> Built = EmbeddedPayload.Names.ToDictionary(n => n, n => Sha(EmbeddedPayload.Bytes(n)));
+    static readonly Dictionary<string, string> Built = EmbeddedPayload.Names.ToDictionary(n => n, n => Tb22Game.Sha256(EmbeddedPayload.Bytes(n)));
     // The SHA-256 of every FENDANIX file this launcher has put in a game folder, one a line.
     static string WrittenPath => Path.Combine(Paths.DataDir, "installed.txt");
     // File hashes by path, size and time, so Overall (every 15 s on the UI thread) reads no file twice.
     static readonly Dictionary<string, string> Hashes = new Dictionary<string, string>();
-
-    static string Sha(byte[] bytes)
-    {
-        using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", "").ToLowerInvariant();
-    }
 
     static string HashOf(string path)
     {
@@ -37,7 +31,7 @@ public static class Installer
         string key = f.FullName + "|" + f.Length + "|" + f.LastWriteTimeUtc.Ticks;
         lock (Hashes)
         {
-            if (!Hashes.TryGetValue(key, out var hash)) Hashes[key] = hash = Sha(File.ReadAllBytes(path));
+            if (!Hashes.TryGetValue(key, out var hash)) Hashes[key] = hash = Tb22Game.Sha256(File.ReadAllBytes(path));
             return hash;
         }
     }
@@ -47,7 +41,7 @@ public static class Installer
         try { return File.ReadAllLines(WrittenPath); } catch { return new string[0]; }
     }
 
-    static string Read(string path)
+    internal static string Read(string path)
     {
         try { return File.ReadAllText(path); } catch { return ""; }
     }
