@@ -99,6 +99,8 @@ namespace FENDANIX
                     "background", "0"),
                 Toggle("Friend request and invitation alerts", "A small Windows notice when someone adds or invites you.",
                     "notifications", "1"),
+                Toggle("Install launcher updates automatically", "Optional updates install when TB Hub starts. Off: you choose when. Required updates always install.",
+                    "autoUpdates", "1"),
                 ChoiceRow("Animations", "On by default. Follow Windows uses your Windows setting. They stop while NBA 2K21 runs either way.",
                     Motion.Values.Select((v, i) => new KeyValuePair<string, string>(v, Motion.Labels[i])).ToList(),
                     Motion.Mode, v => { Config.Set("animations", v); Ambient(); })});
@@ -114,6 +116,8 @@ namespace FENDANIX
                     // The folder is created first so opening the logs works even before any log
                     // has been written.
                     Directory.CreateDirectory(Paths.LogDir); Ui.Explore(Paths.LogDir); }),
+                SettingRow("Support", "Ask in the FENDANIX Discord. Staff and players answer there.", "Open",
+                    delegate { Show(Support); }),
                 SettingRow("Report a problem", "Copies a short report (versions, game, last errors) and opens the FENDANIX Discord. Paste it in support.",
                     "Report", ReportProblem),
                 SettingRow("Privacy", "What TB Hub and TB Guard send to FENDANIX, and what stays on your PC.",

@@ -93,6 +93,8 @@ namespace FENDANIX
             Action<SignInResult, string> told = (r, done) => {
                 if (closed) return;
                 if (r.Status != null) ApplyStatus(r.Status);
+                // Applying it can redraw the page, which closes the menu: the outcome is then said there.
+                if (!accountOpen) { Say(r.Error ?? done, r.Error == null); return; }
                 note.Text = r.Error ?? done;
                 note.Foreground = r.Error == null ? Ui.Sub : Ui.Bad;
             };

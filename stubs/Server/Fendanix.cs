@@ -38,7 +38,8 @@ public static class Fendanix
             ? File.ReadAllBytes(f) : No(404, "no_release", "No such release."), auth: false);
     }
 
-    static readonly string[] Tiers = { "PlayNow 1", "PlayNow 2", "PlayNow 3", "TB+" };
+    // From the top: the launcher reads the first active play tier's index as the rank, 0 the front of the line.
+    static readonly string[] Tiers = { "PlayNow 3", "PlayNow 2", "PlayNow 1", "TB+" };
 
     public static JsonObject Status(Session s)
     {
@@ -66,7 +67,9 @@ public static class Fendanix
         });
     }
 
+    // One that leaves the game running counts as seen once sent: the launcher marks only those that close it.
     static object Notice(Player p) => Store.Notices.LastOrDefault(n => (n.To == "" || n.To == p.Name) && !p.Seen.Contains(n.Id)) is Notice n
+        && (n.CloseGame || p.Seen.Add(n.Id))
         ? new { id = n.Id, code = n.Code, text = n.Text, at = n.At, closeGame = n.CloseGame } : null;
 
     // ---- sign-in: the stand-in plays the browser and calls the launcher's loopback port itself
