@@ -80,11 +80,11 @@ namespace FENDANIX {
           }
           // A file without WINDOWMODE is never written, so an unfamiliar format is left alone.
           if (root == null || !root.ContainsKey("WINDOWMODE")) return KeptSettings;
-          // A file that already parsed cleanly is not rewritten, even when WINDOWMODE is not 2.
-          if (!repair) return null;
+          // A file that already parsed cleanly is rewritten only when WINDOWMODE is not 2.
+          if (!repair && Equals(root["WINDOWMODE"], 2)) return null;
         }
-        // Only a new file gets WINDOWMODE 2; a repaired file keeps its own value.
-        if (!existed) root["WINDOWMODE"] = 2;
+        // A new, repaired or other-mode file gets WINDOWMODE 2; its other settings are kept.
+        root["WINDOWMODE"] = 2;
         Directory.CreateDirectory(Path.GetDirectoryName(configFile));
         // A unique temp name means two launches never share one partial file.
         temp = configFile + "." + Guid.NewGuid().ToString("N") + ".tmp";

@@ -41,5 +41,11 @@ public class GameSettingsTests
         Assert.Equal("40", Ini.Get(text, "voice_volume")); Assert.Equal("F2", Ini.Get(text, "voice_mute_key"));
         Assert.Equal("F3", Ini.Get(text, "voice_talker_key")); Assert.Equal("{mic}", Ini.Get(text, "voice_mic"));
         Assert.Equal("0", Ini.Get(text, "voice_corner_list"));
+        // The game's display file goes borderless at play and keeps the player's other settings.
+        string video = GameVideoSettings.PathForLaunch();
+        Directory.CreateDirectory(Path.GetDirectoryName(video));
+        File.WriteAllText(video, "{\"WINDOWMODE\":0,\"RESOLUTION\":\"1920x1080\"}");
+        Assert.Null(GameVideoSettings.Prepare(video));
+        Assert.Equal("{\"WINDOWMODE\":2,\"RESOLUTION\":\"1920x1080\"}\r\n", File.ReadAllText(video));
     }
 }
