@@ -24,6 +24,7 @@ namespace FENDANIX
         readonly StackPanel list = new StackPanel(), tabs = new StackPanel { Orientation = Orientation.Horizontal };
         readonly TextBlock subtitle = Ui.T("", 12, Ui.Sub), feedback = Ui.T("", 12, Ui.Sub);
         readonly TextBlock connection = Ui.T("", 12, Ui.Mut);
+        EventHandler feedbackShown;
         readonly ProgressBar progress = new ProgressBar { Height = 2, IsIndeterminate = true, Foreground = Ui.White,
             Background = Ui.Hair, BorderThickness = new Thickness(0), Margin = Ui.Th(0, 8, 0, 0) };
         readonly StackPanel profile = new StackPanel();
@@ -99,9 +100,9 @@ namespace FENDANIX
             footer.Children.Add(progress);
             feedback.Visibility = Visibility.Collapsed;
             // Hides the feedback line whenever its text is empty, so every place that clears it
-            // also collapses it.
-            DependencyPropertyDescriptor.FromProperty(TextBlock.TextProperty, typeof(TextBlock))
-                .AddValueChanged(feedback, (s, e) => feedback.Visibility = feedback.Text == "" ? Visibility.Collapsed : Visibility.Visible);
+            // also collapses it. Dispose removes the listener, so the descriptor does not keep the view.
+            feedbackShown = (s, e) => feedback.Visibility = feedback.Text == "" ? Visibility.Collapsed : Visibility.Visible;
+            DependencyPropertyDescriptor.FromProperty(TextBlock.TextProperty, typeof(TextBlock)).AddValueChanged(feedback, feedbackShown);
             DockPanel.SetDock(footer, Dock.Bottom);
             rootGrid.Children.Add(footer);
 
@@ -245,6 +246,7 @@ namespace FENDANIX
             menu.IsOpen = false;
             operation++;
             hub.Changed -= OnChanged;
+            DependencyPropertyDescriptor.FromProperty(TextBlock.TextProperty, typeof(TextBlock)).RemoveValueChanged(feedback, feedbackShown);
             padTimer.Stop();
         }
 
@@ -1219,11 +1221,15 @@ namespace FENDANIX
                         hub.Play(SocialHub.Str(join, "server"));
                     // A join reply only carries the join entry, so a full snapshot is fetched to
                     // show the new join row; the second check covers a Reset or Dispose during
-                    // that fetch.
-                    var fresh = await System.Threading.Tasks.Task.Run(() => hub.Backend.Snapshot());
+                    // that fetch. A fetch that fails leaves the join's message and the hub's own
+                    // poll brings the row.
+                    ApiResult fresh;
+                    try { fresh = await System.Threading.Tasks.Task.Run(() => hub.Backend.Snapshot()); }
+                    catch { fresh = null; }
                     if (closed || op != operation)
                         return;
-                    hub.Apply(fresh);
+                    if (fresh != null)
+                        hub.Apply(fresh);
                 }
                 else
                 {
