@@ -28,8 +28,8 @@ namespace FENDANIX {
             try { if (!p.HasExited) p.Kill(); } catch {}
             try { p.WaitForExit(5000); } catch {}
           }
-          // Counted even if the kill failed or the process did not exit within 5 s.
-          closed++;
+          // Counted only once it has exited; a failed kill or a process still running after 5 s is not.
+          if (p.HasExited) closed++;
         } catch {} finally { p.Dispose(); }
       }
       return closed;

@@ -47,10 +47,12 @@ namespace FENDANIX
             foreach (var m in VoiceMic.Devices()) mics.Add(new KeyValuePair<string, string>(m.Id, m.Name));
             // A saved microphone that is not among the current devices is still listed and marked
             // unplugged. Without it, the choice would have no matching entry. The saved name is
-            // used when there is one.
-            if (VoiceMic.Get() != "" && !mics.Any(m => m.Key == VoiceMic.Get()))
-                mics.Add(new KeyValuePair<string, string>(VoiceMic.Get(),
-                    (VoiceMic.Name() != "" ? VoiceMic.Name() : "Your microphone") + " (unplugged)"));
+            // used when there is one, and is what picking that entry saves again.
+            string savedMic = VoiceMic.Get(), savedName = VoiceMic.Name();
+            bool unplugged = savedMic != "" && !mics.Any(m => m.Key == savedMic);
+            if (unplugged)
+                mics.Add(new KeyValuePair<string, string>(savedMic,
+                    (savedName != "" ? savedName : "Your microphone") + " (unplugged)"));
             var keyList = VoiceKeys.Values.Select(v => new KeyValuePair<string, string>(v, VoiceKeys.Label(v))).ToList();
 
             // In game - the cluster for the voice-chat games.
@@ -62,7 +64,7 @@ namespace FENDANIX
                 // reopening the screen never reads as a reset.
                 ChoiceRow("Voice chat microphone", "The microphone voice chat uses in court games. Used from your next Play.",
                     mics, VoiceMic.Get(),
-                    delegate(string id) { VoiceMic.Set(id, mics.Where(m => m.Key == id).Select(m => m.Value).FirstOrDefault()); }),
+                    delegate(string id) { VoiceMic.Set(id, unplugged && id == savedMic ? savedName : mics.Where(m => m.Key == id).Select(m => m.Value).FirstOrDefault()); }),
                 ChoiceRow("Voice chat: how you talk", "Hold V or the DualSense mute button to talk. Open mic: use headphones.",
                     VoiceTalk.Values.Select((v, i) => new KeyValuePair<string, string>(v, VoiceTalk.Labels[i])).ToList(),
                     VoiceTalk.Get(), VoiceTalk.Set),

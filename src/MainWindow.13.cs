@@ -483,8 +483,9 @@ internal partial class MainWindow : Window
       clanShown = ClanText.Parse(result.Json);
       clanError = "";
     }
-    // A server message is shown even on failure; its colour comes from result.Ok alone.
-    clanSaid = result.Json != null && result.Json.ContainsKey("message") ? Convert.ToString(result.Json["message"]) : result.Error != "" ? result.Error : "Couldn't reach the FENDANIX server.";
+    // A server message is shown even on failure; its colour comes from result.Ok alone. A success
+    // without one shows nothing.
+    clanSaid = result.Json != null && result.Json.ContainsKey("message") ? Convert.ToString(result.Json["message"]) : result.Ok ? "" : result.Error != "" ? result.Error : "Couldn't reach the FENDANIX server.";
     clanSaidGood = result.Ok;
     DrawClan();
   }

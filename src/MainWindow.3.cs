@@ -500,7 +500,7 @@ namespace FENDANIX {
       // Run again shows Install + 1, the test step, which rebuilds it and runs a fresh test.
       retest.Click = () => Show(Install + 1);
       var copy = new Btn("Copy report", false);
-      copy.Click = () => { try { System.Windows.Clipboard.SetText(SelfTest.Report(testIni, testLines)); Say("Report copied. Paste it to whoever runs your server.", true); } catch {} };
+      copy.Click = () => { try { System.Windows.Clipboard.SetText(SelfTest.Report(testIni, testLines)); Say("Report copied. Paste it to whoever runs your server.", true); } catch { Say("Couldn't copy the report. Try again.", false); } };
       actions.Children.Add(retest);
       actions.Children.Add(copy);
       content.Children.Add(actions);

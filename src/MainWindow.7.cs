@@ -139,9 +139,8 @@ namespace FENDANIX
             railShade = shade;
             railHost.Children.Add(shade);
 
-            // The list is rebuilt from scratch so the welcome column is always entry 0.
-            railLabels.Clear();
-            railLabels.Add(col2);
+            // The welcome column goes in as entry 0, ahead of the account label AccountChip added.
+            railLabels.Insert(0, col2);
             // Labels start hidden to match the closed rail state.
             foreach (var w in railLabels) w.Opacity = 0;
             railPanel.MouseEnter += (s, e) => RailOpen(true);

@@ -40,7 +40,7 @@ namespace FENDANIX
         public Func<string, string> PingNote;
         volatile bool stopped;
         int generation;
-        bool baseline;
+        bool baseline, rebase;
         public int Generation { get { return generation; } }
         public string Error = "Connecting to Friends…";
         public System.Collections.Generic.Dictionary<string, object> Presence;
@@ -122,8 +122,8 @@ namespace FENDANIX
                 else if (state == "walk") Notify("join:" + Str(row, "id") + ":walk", Str(row, "message"));
             }
             // The first successful snapshot only fills seen without showing anything; later new
-            // keys notify.
-            baseline = true; Raise();
+            // keys notify. After seen was reset in this one, the next snapshot is silent again.
+            baseline = !rebase; rebase = false; Raise();
         }
 
         void Notify(string key, string message)
@@ -132,7 +132,7 @@ namespace FENDANIX
             if (seen.Add(key) && baseline && Str(Obj(Snapshot, "me"), "visibility") != "dnd" && Notification != null) Notification(message);
             // Past 1000 keys the set resets and the next snapshot becomes a fresh silent baseline,
             // so old items are not announced again.
-            if (seen.Count > 1000) { seen.Clear(); baseline = false; }
+            if (seen.Count > 1000) { seen.Clear(); baseline = false; rebase = true; }
         }
         void Raise() { if (Changed != null) Changed(); }
 
