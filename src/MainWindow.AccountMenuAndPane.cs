@@ -259,24 +259,24 @@ namespace FENDANIX
         private void PlacePane(int s)
         {
             // Step indexes 0–4 are the first-run setup; 5 and above are other pages.
-            bool flush = s == 5 || s == Tb22;
-            bool check = s == 9;
-            paneGrid.Margin = flush ? Ui.Th(32, 30, 26, 22) : (s == Servers ? Ui.Th(32, 52, 40, 22) : (check ? Ui.Th(26, 28, 26, 22) : Ui.Th(32, 30, 26, 22)));
-            paneHead.Visibility = flush || check ? Visibility.Collapsed : Visibility.Visible;
+            bool flush = s == Play || s == Tb22;
+            bool settings = s == Settings;
+            paneGrid.Margin = flush ? Ui.Th(32, 30, 26, 22) : (s == Servers ? Ui.Th(32, 52, 40, 22) : (settings ? Ui.Th(26, 28, 26, 22) : Ui.Th(32, 30, 26, 22)));
+            paneHead.Visibility = flush || settings ? Visibility.Collapsed : Visibility.Visible;
             railBox.Visibility = Visibility.Collapsed;
-            stepper.Visibility = s < 5 ? Visibility.Visible : Visibility.Collapsed;
-            stepNote.Visibility = s < 5 ? Visibility.Visible : Visibility.Collapsed;
-            // For example, s = 2 gives "Step 3 of 5". The text is set for every page but only
-            // shown for s below 5.
-            stepNote.Text = "Step " + (s + 1) + " of " + (5)                 + " · Runs once. Redo any step later from Settings.";
+            stepper.Visibility = s < Play ? Visibility.Visible : Visibility.Collapsed;
+            stepNote.Visibility = s < Play ? Visibility.Visible : Visibility.Collapsed;
+            // For example, s = Install gives "Step 3 of 5". The text is set for every page but only
+            // shown for s below Play.
+            stepNote.Text = "Step " + (s + 1) + " of 5 · Runs once. Redo any step later from Settings.";
             // Setup pages are regrouped each time they are placed; rows already grouped are tagged
             // "grouped", so a second pass finds no "row" children to wrap again.
-            if (s < 5) GroupRows();
+            if (s < Play) GroupRows();
             // This is read after Head has set desc.Text, so an empty description collapses and
             // gives up its margins.
-            desc.Visibility = (flush || check || desc.Text == "") ? Visibility.Collapsed : Visibility.Visible;
+            desc.Visibility = (flush || settings || desc.Text == "") ? Visibility.Collapsed : Visibility.Visible;
             backLink.Visibility = s == Servers ? Visibility.Visible : Visibility.Collapsed;
-            pageScroll.VerticalScrollBarVisibility = (flush || check) ? ScrollBarVisibility.Disabled : ScrollBarVisibility.Auto;
+            pageScroll.VerticalScrollBarVisibility = (flush || settings) ? ScrollBarVisibility.Disabled : ScrollBarVisibility.Auto;
 
         }
 
@@ -337,7 +337,7 @@ namespace FENDANIX
                 stepItems.Children.Add(item);
             }
             // For example, step 2 fills 2/4 = 50% of the track; pages past the setup show it full.
-            Motion.To((Wpf.ScaleTransform)stepFill.RenderTransform, Wpf.ScaleTransform.ScaleXProperty, step < 5 ? step / 4.0 : 1, 400, null, 0);
+            Motion.To((Wpf.ScaleTransform)stepFill.RenderTransform, Wpf.ScaleTransform.ScaleXProperty, step < Play ? step / 4.0 : 1, 400, null, 0);
         }
 
         // Groups each run of consecutive rows into one rounded card with hairline dividers.
@@ -407,12 +407,12 @@ namespace FENDANIX
             if (!Motion.On) { arriveParts.Clear(); return; }
             // The first arrival waits 260 ms so it plays after the opening fade.
             double d = opened ? 0 : 260;
-            if (s == 5) {
+            if (s == Play) {
                 PlayArrive(d);                              // banner owns the arrival
             } else {
                 Motion.In(paneHead, d, 620, 16);
                 Motion.In(desc, d + 55, 620, 16);
-                if (s == 7 || s == Tb22Friends) Motion.In(friendsPane, d + 110, 620, 16);
+                if (s == Friends || s == Tb22Friends) Motion.In(friendsPane, d + 110, 620, 16);
                 var parts = arriveParts.Count > 0 ? arriveParts.ToList() : content.Children.Cast<UIElement>().ToList();
                 for (int i = 0; i < parts.Count; i++)
                     Motion.In(parts[i], d + 110 + 55 * Math.Min(i, Clans), 500, 16);

@@ -349,7 +349,7 @@ namespace FENDANIX
                 tierName,
                 Ui.T("Your queue role", 11.5, Ui.Sub, false),
                 rolePill,
-                delegate { Show(8); });
+                delegate { Show(Membership); });
             tierPill = roleRow;
             sp.Children.Add(roleRow);
 
@@ -359,7 +359,7 @@ namespace FENDANIX
             friendsSub.TextTrimming = TextTrimming.CharacterEllipsis;
             friendsPill = Pill(friendsPillText, Ui.RedWash);
             friendsRow = StatusRow(Ui.Icon("M8,3 a3,3 0 1 1 0,6 a3,3 0 1 1 0,-6 M2,20 v-3 a6,6 0 0 1 12,0 v3 M17,4 a3,3 0 0 1 0,6 M17,13 a5,5 0 0 1 5,5 v2", 18, Ui.Sub),
-                friendsTitle, friendsSub, friendsPill, delegate { Show(7); });
+                friendsTitle, friendsSub, friendsPill, delegate { Show(Friends); });
             sp.Children.Add(friendsRow);
 
             gameText.FontSize = 11.5; gameText.Foreground = Ui.Sub;

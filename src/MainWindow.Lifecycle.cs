@@ -266,9 +266,9 @@ namespace FENDANIX
                 presence.Dispose();
                 if (tray != null) tray.Dispose();
             };
-            // Only step 4 runs the 33 ms (about 30 per second) pad timer; minimizing stops it and
+            // Only the Pad step runs the 33 ms (about 30 per second) pad timer; minimizing stops it and
             // compacts memory.
-            StateChanged += (s, e) => { if (WindowState == WindowState.Minimized) { padTimer.Stop(); Tidy(); } else if (step == 4) padTimer.Start(); friendsView.UpdateInputState(); };
+            StateChanged += (s, e) => { if (WindowState == WindowState.Minimized) { padTimer.Stop(); Tidy(); } else if (step == Pad) padTimer.Start(); friendsView.UpdateInputState(); };
             Activated += (s, e) => friendsView.UpdateInputState();
             Deactivated += (s, e) => friendsView.UpdateInputState();
 
@@ -277,8 +277,8 @@ namespace FENDANIX
             // Setup finished and a game folder found means opening on Play; otherwise the flow
             // starts at Account.
             int start = Config.Get("done", "0") == "1" && game != null ? Play : Account;
-            // An install whose state is not "current" is sent to step 2 instead of Play.
-            if (start == Play && Installer.Overall(game.Dir) != "current") start = 2;
+            // An install whose state is not "current" is sent to Install instead of Play.
+            if (start == Play && Installer.Overall(game.Dir) != "current") start = Install;
             // The loop stops one short of the end because each flag reads the argument after it.
             for (int i = 0; i < args.Length - 1; i++)
             {
@@ -292,7 +292,7 @@ namespace FENDANIX
                     if (game == null && start > Account) game = GameFinder.FindAll().FirstOrDefault();
                 }
             }
-            if (start > 1 && game != null) checkOk = true;
+            if (start > Find && game != null) checkOk = true;
             // Steps further than Play are not recorded as reached.
             maxReached = Math.Min(start, Play);
             resume = start;

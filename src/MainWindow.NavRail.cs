@@ -75,10 +75,10 @@ namespace FENDANIX
             b.GotKeyboardFocus += (s, e) => { b.BorderBrush = Ui.White; };
             b.LostKeyboardFocus += (s, e) => { b.BorderBrush = Brushes.Transparent; };
             b.MouseLeftButtonDown += (s, e) => e.Handled = true;
-            b.MouseLeftButtonUp += (s, e) => Show(5);
+            b.MouseLeftButtonUp += (s, e) => Show(Play);
             // Key repeats are ignored, so holding Enter or Space does not trigger navigation again
             // and again.
-            b.KeyDown += (s, e) => { if ((e.Key == System.Windows.Input.Key.Return || e.Key == System.Windows.Input.Key.Space) && !e.IsRepeat) { e.Handled = true; Show(5); } };
+            b.KeyDown += (s, e) => { if ((e.Key == System.Windows.Input.Key.Return || e.Key == System.Windows.Input.Key.Space) && !e.IsRepeat) { e.Handled = true; Show(Play); } };
             return b;
         }
 
@@ -286,11 +286,11 @@ namespace FENDANIX
                         railLabels.Remove(slot as FrameworkElement);
             }
             tabBar.Children.Clear();
-            var onFriends = step == 7;
+            var onFriends = step == Friends;
             var onClans = step == Clans;
-            var onMembership = step == 8;
+            var onMembership = step == Membership;
             // Steps 6 and 9 both highlight the Settings tab.
-            var onSettings = step == 9 || step == 6;
+            var onSettings = step == Settings || step == Support;
             DrawGames();
             // Play is highlighted only when no other tab is active and the TB22 view is off.
             tabBar.Children.Add(Tab("Play", "M7,4 v16 l13,-8 z", -1, !onFriends && !onClans && !onMembership && !onSettings && !OnTb22(step), 0));
@@ -307,11 +307,11 @@ namespace FENDANIX
             }
             else
             {
-                tabBar.Children.Add(Tab("Friends", "M8,3 a3,3 0 1 1 0,6 a3,3 0 1 1 0,-6 M2,20 v-3 a6,6 0 0 1 12,0 v3 M17,4 a3,3 0 0 1 0,6 M17,13 a5,5 0 0 1 5,5 v2", 7, onFriends, social.Unread));
+                tabBar.Children.Add(Tab("Friends", "M8,3 a3,3 0 1 1 0,6 a3,3 0 1 1 0,-6 M2,20 v-3 a6,6 0 0 1 12,0 v3 M17,4 a3,3 0 0 1 0,6 M17,13 a5,5 0 0 1 5,5 v2", Friends, onFriends, social.Unread));
             }
             tabBar.Children.Add(Tab("Clans", IcClans, Clans, onClans, 0));
-            tabBar.Children.Add(Tab("Membership", IcMember, 8, onMembership, 0));
-            tabBar.Children.Add(Tab("Settings", IcSettings, 9, onSettings, 0));
+            tabBar.Children.Add(Tab("Membership", IcMember, Membership, onMembership, 0));
+            tabBar.Children.Add(Tab("Settings", IcSettings, Settings, onSettings, 0));
             DrawSteps();
             railSteps.Children.Clear();
             var head = Ui.Label("First-time setup");

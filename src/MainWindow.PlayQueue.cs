@@ -108,9 +108,9 @@ internal partial class MainWindow : Window {
     }
     void UpdatePad()
     {
-        // Only redraws while the controller step (4) is shown and its chips exist. Otherwise timer
+        // Only redraws while the controller step (Pad) is shown and its chips exist. Otherwise timer
         // ticks do nothing.
-        if (step != 4 || padChips == null)
+        if (step != Pad || padChips == null)
         {
             return;
         }
@@ -237,13 +237,13 @@ internal partial class MainWindow : Window {
         {
             game = null;
             checkOk = false;
-            // Choosing a new folder lowers the furthest reached step to 1, so the steps after it
+            // Choosing a new folder lowers the furthest reached step to Find, so the steps after it
             // must be passed again.
-            if (maxReached > 1)
+            if (maxReached > Find)
             {
-                maxReached = 1;
+                maxReached = Find;
             }
-            Show(1);
+            Show(Find);
         };
         Grid.SetColumn(choose, 2);
         grid.Children.Add(choose);
@@ -459,7 +459,7 @@ internal partial class MainWindow : Window {
         selectedServer = id;
         parkSelectionExplicit = true;
         Config.Set("park", id);
-        Show(5);
+        Show(Play);
         if (wasQueued)
         {
             // The one in-step path: join the new park's line right away,
@@ -493,17 +493,17 @@ internal partial class MainWindow : Window {
         }
         if (queued)
         {
-            Show(5);
+            Show(Play);
             return;
         }
         if (Locked() != null)
         {
-            Show(0);
+            Show(Account);
             return;
         }
         if (game == null)
         {
-            Show(1);
+            Show(Find);
             return;
         }
         ChooseDefaultPark();
@@ -514,7 +514,7 @@ internal partial class MainWindow : Window {
         }
         if (Installer.Overall(game.Dir) != "current")
         {
-            Show(2);
+            Show(Install);
             Say("Install or update the FENDANIX files first.", false);
             return;
         }
@@ -545,7 +545,7 @@ internal partial class MainWindow : Window {
         var epoch = queueEpoch;
         fastTimer.Stop();
         queueTimer.Start();
-        Show(5);
+        Show(Play);
         if (switchAccount)
         {
             // playBusy blocks PollQueue and SelectPark while the old account is signed out. The
@@ -573,20 +573,20 @@ internal partial class MainWindow : Window {
         // queue step.
         if (!result.Admitted)
         {
-            Show(5);
+            Show(Play);
             Say("Waiting for the server to confirm your slot.", true);
             return;
         }
         string state = Installer.Overall(g.Dir);
         if (state != "current")
         {
-            Show(2);
+            Show(Install);
             Say("Install or update the FENDANIX files first.", false);
             return;
         }
         if (gameRunning())
         {
-            Show(5);
+            Show(Play);
             Say("NBA 2K21 is already running. Close it before starting again.", false);
             return;
         }
@@ -606,7 +606,7 @@ internal partial class MainWindow : Window {
             bool onTop = Topmost;
             Topmost = true;
             Topmost = onTop;
-            Show(5);
+            Show(Play);
         }
         // Start the game only from the admitted result of this attempt.
         string error = startGame(g);
@@ -732,7 +732,7 @@ internal partial class MainWindow : Window {
                 if (target == null || !target.Online)
                 {
                     LeaveQueue();
-                    Show(5);
+                    Show(Play);
                     Say(target == null ? "This park is no longer available. Select another park." : target.Name + " is offline. Select another park.", false);
                     return;
                 }
@@ -753,14 +753,14 @@ internal partial class MainWindow : Window {
             if (gameRunning())
             {
                 LeaveQueue();
-                Show(5);
+                Show(Play);
                 Say("NBA 2K21 is already running. Close it and press Play again to wait for a server slot.", true);
                 return;
             }
             if (Installer.Overall(g.Dir) != "current")
             {
                 LeaveQueue();
-                Show(2);
+                Show(Install);
                 Say("Install or update the FENDANIX files first.", false);
                 return;
             }
@@ -787,7 +787,7 @@ internal partial class MainWindow : Window {
                     queueWaiting = result.Waiting;
                 }
                 RefreshQueueText();
-                if (step == 5)
+                if (step == Play)
                 {
                     // With no park sent, the server's message is dropped and QueueWords gets an
                     // empty string.
@@ -806,7 +806,7 @@ internal partial class MainWindow : Window {
             if (result.Kind == "")
             {
                 LeaveQueue();
-                Show(5);
+                Show(Play);
                 Say(result.Error, false);
                 return;
             }

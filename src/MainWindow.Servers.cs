@@ -55,8 +55,8 @@ internal partial class MainWindow : Window
             new LinearGradientBrush(Color.FromRgb(255, 218, 133), Color.FromRgb(245, 189, 82), 90));
         link.Label.Foreground = Ui.B("#2A1A04");
         link.Label.FontWeight = FontWeights.Bold;
-        // Step 8 is also what the "Skip the line" tile opens.
-        link.Click = () => Show(8);
+        // Membership is also what the "Skip the line" tile opens.
+        link.Click = () => Show(Membership);
         Grid.SetColumn(link, 2);
         g.Children.Add(link);
 
@@ -163,7 +163,7 @@ internal partial class MainWindow : Window
                 Shortcut(IcChat, Ui.B("#8C96FF"), Ui.B("#295865F2"),
                     "Discord", "News and runs", OpenDiscord),
                 Shortcut(IcBolt, Ui.Gold, Ui.GoldWash, "Skip the line", "PlayNow, TB+",
-                    () => Show(8)),
+                    () => Show(Membership)),
                 Shortcut("M8,3 a3,3 0 1 1 0,6 a3,3 0 1 1 0,-6 M2,20 v-3 a6,6 0 0 1 12,0 v3 M17,4 a3,3 0 0 1 0,6 M17,13 a5,5 0 0 1 5,5 v2",
                     Ui.B("#2EC4B6"), Ui.B("#242EC4B6"),
                     "Play together", social.Unread > 0 ? social.Unread + " waiting" : "Friends, invites",

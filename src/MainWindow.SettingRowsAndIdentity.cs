@@ -144,7 +144,7 @@ namespace FENDANIX {
                     item.MouseLeave += (s, e) => item.Background = Brushes.Transparent;
                     // The popup is closed before pick runs, so the handler acts with the list
                     // already gone.
-                    item.MouseLeftButtonUp += (s, e) => { pop.IsOpen = false; pick(choice.Key); Show(9); e.Handled = true; };
+                    item.MouseLeftButtonUp += (s, e) => { pop.IsOpen = false; pick(choice.Key); Show(Settings); e.Handled = true; };
                     list.Children.Add(item);
                 }
                 pop.Child = Ui.Menu(new ScrollViewer() { Content = list, MaxHeight = 320,

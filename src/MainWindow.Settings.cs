@@ -84,17 +84,17 @@ namespace FENDANIX
             // Game.
             sect("Game", new Border[] {
                 SettingRow("Game folder", game == null ? "Not selected yet" : game.StoreName + ": " + game.Dir, "Change",
-                    delegate { game = null; checkOk = false; if (maxReached > 1) maxReached = 1; Show(1); })});
+                    delegate { game = null; checkOk = false; if (maxReached > Find) maxReached = Find; Show(Find); })});
             // Setup and repair.
             sect("Setup and repair", new Border[] {
                 SettingRow("Rerun setup", "Go through every setup step again from the start.", "Rerun",
-                    delegate { Config.Set("done", "0"); maxReached = 0; Show(0); }),
+                    delegate { Config.Set("done", "0"); maxReached = Account; Show(Account); }),
                 SettingRow("Repair FENDANIX files", "Put the four FENDANIX files in the game folder again.", "Repair",
-                    delegate { if (game == null) { Show(1); return; } RunInstall(true); }),
+                    delegate { if (game == null) { Show(Find); return; } RunInstall(true); }),
                 SettingRow("Connection test", "Check that this PC can reach the FENDANIX server.", "Run",
-                    delegate { Show(3); }),
+                    delegate { Show(Test); }),
                 SettingRow("Controller test", "Check buttons and sticks before you play.", "Open",
-                    delegate { Show(4); })});
+                    delegate { Show(Pad); })});
             // Launcher.
             sect("Launcher", new Border[] {
                 Toggle("Keep running in the tray when closed", "Friend alerts keep working after you close the window.",

@@ -167,8 +167,8 @@ namespace FENDANIX
             downtimeShown = key;
             ShowStats();
             // Only pages 0 and 5 redraw, never during sign-in, a queue or a play click.
-            if (signInBusy || queued || playBusy || step != 5 && step != 0) return;
-            if (cleared && step == 0 && live != null && !Gated() && resume > 0)
+            if (signInBusy || queued || playBusy || step != Play && step != Account) return;
+            if (cleared && step == Account && live != null && !Gated() && resume > 0)
                 Show(resume);
             else
                 Show(step);
@@ -230,10 +230,10 @@ namespace FENDANIX
             if (signInBusy) return;
             bool gated = Gated();
             // While gated, any page other than 0 or an aux page falls back to page 0.
-            if (gated && step != 0 && !Aux(step)) { Show(0); return; }
+            if (gated && step != Account && !Aux(step)) { Show(Account); return; }
             // The first answer that lifts the gate resumes the page the player was headed for.
-            if (first && !gated && step == 0 && resume > 0) { Show(resume); return; }
-            if (changed && (step == 0 || step == 5 || step == 8))
+            if (first && !gated && step == Account && resume > 0) { Show(resume); return; }
+            if (changed && (step == Account || step == Play || step == Membership))
                 Show(step);
         }
 
@@ -266,7 +266,7 @@ namespace FENDANIX
             {
                 // A notice that leaves the game running is only shown,
                 // never pulled to the front.
-                if (step == 5 && !queued) Say(n.Text);
+                if (step == Play && !queued) Say(n.Text);
                 if (tray != null && WindowState == WindowState.Minimized)
                 {
                     queueBalloon = true;
@@ -293,7 +293,7 @@ namespace FENDANIX
             Topmost = true;
             Topmost = was;
             // Show the notice on page 5 unless a queue, an aux page or a lock holds the screen.
-            if (!queued && !Aux(step) && Locked() == null) { Show(5); Say(n.Text); }
+            if (!queued && !Aux(step) && Locked() == null) { Show(Play); Say(n.Text); }
             // When askNotice is set, it replaces the card as the way to ask.
             bool again = askNotice != null
                 ? askNotice(NoticeTitle(n.Code), n.Text)
@@ -307,7 +307,7 @@ namespace FENDANIX
             // meanwhile.
             if (again && !closed && !queued)
             {
-                Show(5);
+                Show(Play);
                 DoPlay();
             }
         }

@@ -125,19 +125,19 @@ namespace FENDANIX {
       content.Children.Clear();
       Say("", false);
 
-      back.Visibility = s == 6 || (s > Account && s < Play) ? Visibility.Visible : Visibility.Collapsed;
+      back.Visibility = s == Support || (s > Account && s < Play) ? Visibility.Visible : Visibility.Collapsed;
       next.Enabled = true; next.Busy = false; next.Text = "Continue";
       switch (s) {
         case Account: BuildAccount(); break;
         case Find: BuildFind(); break;
         case Install: BuildInstall(); break;
-        case 3: BuildTest(); break;
-        case 4: BuildPad(); break;
-        case 6: BuildSupport(); break;
-        case 8: BuildMembership(); break;
+        case Test: BuildTest(); break;
+        case Pad: BuildPad(); break;
+        case Support: BuildSupport(); break;
+        case Membership: BuildMembership(); break;
         case Settings: BuildSettings(); break;
         case Friends: Head("Friends", "Stay connected. Invite your crew. Play together.", "", ""); break;
-        case 10: BuildClans(); break;
+        case Clans: BuildClans(); break;
         case Servers: BuildServers(); break;
         case Tb22: BuildTb22(); break;
         case Tb22Friends: Head("TB22 Friends", "Add friends with a friend code and join them in TB22. No Steam friends needed.", "", ""); break;
@@ -179,21 +179,21 @@ namespace FENDANIX {
 
     void OnNext() {
       switch (step) {
-        case 1:
+        case Find:
           // Continue from Find does nothing until a game is chosen and its check passed; the
           // folder is saved only then.
           if (game == null || !checkOk) return;
           Config.Set("gameDir", game.Dir);
           Show(Install);
           break;
-        case 0:
+        case Account:
           if (Locked() != null) {
             // An unlinked account is sent to link; every other lock reason just rechecks the role.
             if (statusKnown && live != null && live.HasDiscord && !live.DiscordLinked) DoDiscordLink();
             else DoCheckRole();
           } else Show(Find);
           break;
-        case 2: DoInstall(); break;
+        case Install: DoInstall(); break;
         // While queued, the button just leaves the queue.
         case Play:
           if (queued) { LeaveQueue(); Show(Play); Say("Left the queue. Your place expires after 3 minutes.", true); }
@@ -252,7 +252,7 @@ namespace FENDANIX {
       // Bumping statusEpoch marks status fetched before this point as stale.
       statusEpoch++;
       if (step == Account) Show(Account);
-      if (step == 8) Show(8);
+      if (step == Membership) Show(Membership);
       if (step == Account) { next.Enabled = false; next.Busy = true; next.Text = "Checking role..."; }
       Say("Checking your current Discord roles...", true);
       // The delay starts before the request, so the "checking" message shows for at least 400 ms
@@ -268,7 +268,7 @@ namespace FENDANIX {
       // Once the window is closed, no UI is touched after the await.
       if (closed) return;
       if (result.Status != null) { srvDot.Fill = Ui.Green; srvText.Text = "FENDANIX servers online"; ApplyStatus(result.Status); }
-      if (step == 8) { Show(8); if (result.Error != null) Say(result.Error, false); }
+      if (step == Membership) { Show(Membership); if (result.Error != null) Say(result.Error, false); }
       if (step == Account) {
         Show(Account);
         if (result.Error != null) Say(result.Error, false);
@@ -425,7 +425,7 @@ namespace FENDANIX {
       if (game == null) { Show(Find); return; }
       // When every file already matches, Continue skips straight to the test step without copying
       // again.
-      if (Installer.Overall(game.Dir) == "current") { Show(Install + 1); return; }
+      if (Installer.Overall(game.Dir) == "current") { Show(Test); return; }
       RunInstall(false);
     }
 
@@ -497,8 +497,8 @@ namespace FENDANIX {
       GroupRows();
       var actions = new StackPanel { Orientation = Orientation.Horizontal, Margin = Ui.Th(0, 2, 0, 0) };
       var retest = new Btn("Run again", false) { Margin = Ui.Th(0, 0, 8, 0) };
-      // Run again shows Install + 1, the test step, which rebuilds it and runs a fresh test.
-      retest.Click = () => Show(Install + 1);
+      // Run again shows Test, which rebuilds it and runs a fresh test.
+      retest.Click = () => Show(Test);
       var copy = new Btn("Copy report", false);
       copy.Click = () => { try { System.Windows.Clipboard.SetText(SelfTest.Report(testIni, testLines)); Say("Report copied. Paste it to whoever runs your server.", true); } catch { Say("Couldn't copy the report. Try again.", false); } };
       actions.Children.Add(retest);
