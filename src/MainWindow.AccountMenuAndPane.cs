@@ -305,7 +305,7 @@ namespace FENDANIX
                     BorderThickness = new Thickness(2), HorizontalAlignment = HorizontalAlignment.Left,
                     Background = done ? Ui.Red : (on ? Ui.White : Ui.Raised),
                     BorderBrush = done ? Ui.Red : (on ? Ui.White : Ui.Control) };
-                if (done) circle.Child = Ui.Icon("M5,12 l5,5 l10,-10", 14, Wpf.Brushes.White);
+                if (done) circle.Child = Ui.Icon(Ui.IcCheck, 14, Wpf.Brushes.White);
                 else {
                     var num = Ui.H((i + 1).ToString(), 12, on ? Ui.Ink : Ui.Sub);
                     num.FontWeight = FontWeights.Bold; num.HorizontalAlignment = HorizontalAlignment.Center;
@@ -415,9 +415,9 @@ namespace FENDANIX
                 if (s == Friends || s == Tb22Friends) Motion.In(friendsPane, d + 110, 620, 16);
                 var parts = arriveParts.Count > 0 ? arriveParts.ToList() : content.Children.Cast<UIElement>().ToList();
                 for (int i = 0; i < parts.Count; i++)
-                    Motion.In(parts[i], d + 110 + 55 * Math.Min(i, Clans), 500, 16);
+                    Motion.In(parts[i], d + 110 + 55 * Math.Min(i, 10), 500, 16);
                 if (footCard.Visibility == Visibility.Visible)
-                    Motion.In(footCard, d + 110 + 55 * Math.Min(parts.Count, Clans), 500, 12);
+                    Motion.In(footCard, d + 110 + 55 * Math.Min(parts.Count, 10), 500, 12);
             }
             // arriveParts only applies to one arrival and is cleared on every path.
             arriveParts.Clear();

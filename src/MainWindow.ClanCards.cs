@@ -29,12 +29,12 @@ namespace FENDANIX
 
         static readonly string[] StepIcons = new[]
         {
-            "M15,8 V6 a2,2 0 0 0 -2,-2 H6 a2,2 0 0 0 -2,2 v12 a2,2 0 0 0 2,2 h7 a2,2 0 0 0 2,-2 v-2 M21,12 H8 M11,9 l-3,3 l3,3",
-            "M3,10 a7,7 0 1 0 14,0 a7,7 0 1 0 -14,0 M21,21 l-6,-6",
-            "M4,17 v2 a2,2 0 0 0 2,2 h12 a2,2 0 0 0 2,-2 v-2 M7,11 l5,5 l5,-5 M12,4 v12",
-            "M3,12 h4 l3,8 l4,-16 l3,8 h4",
-            "M4,6 h16 a2,2 0 0 1 2,2 v8 a2,2 0 0 1 -2,2 h-16 a2,2 0 0 1 -2,-2 v-8 a2,2 0 0 1 2,-2 z M6,12 h4 M8,10 v4 M15,11 v0.01 M18,13 v0.01",
-            "M7,4 v16 l13,-8 z"
+            Ui.IcSignIn,
+            Ui.IcSearch,
+            Ui.IcDownload,
+            Ui.IcPulse,
+            Ui.IcPad,
+            Ui.IcPlay
         };
 
         // No photo: neutral silhouette.
@@ -345,7 +345,7 @@ namespace FENDANIX
                             ? System.Windows.Media.Color.FromArgb(0x1F, 0x5F, 0xD3, 0x8D)
                             : System.Windows.Media.Color.FromArgb(0x1F, 0xF2, 0xB3, 0x3D), 0),
                         new System.Windows.Media.GradientStop(
-                            System.Windows.Media.Color.FromArgb(0xBF, 0x18, 0x0E, Tb22Friends), 0.55)
+                            System.Windows.Media.Color.FromArgb(0xBF, 0x18, 0x0E, 0x0D), 0.55)
                     }
                 }
             };
@@ -451,7 +451,7 @@ namespace FENDANIX
         {
             var col = new StackPanel();
             var head = Ui.Label("Clan ranking by ELO"
-                + (c.Clans > 0 ? "  ·  top " + Math.Min(Clans, c.Clans) + " of " + c.Clans : ""));
+                + (c.Clans > 0 ? "  ·  top " + Math.Min(10, c.Clans) + " of " + c.Clans : ""));
             head.Margin = Ui.Th(0, 0, 0, 8);
             col.Children.Add(head);
             if (c.Top.Count == 0) col.Children.Add(Ui.T("No clans yet.", 12.5, Ui.Mut));

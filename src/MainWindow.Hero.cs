@@ -216,7 +216,7 @@ namespace FENDANIX
         private Border ChangePark()
         {
             StackPanel sp = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
-            ChangeParkIcon = Ui.Icon("M9,6 l6,6 l-6,6", 16, Ui.AccentText);
+            ChangeParkIcon = Ui.Icon(IcChev, 16, Ui.AccentText);
             sp.Children.Add(ChangeParkIcon);
             TextBlock t = Ui.H("Change park", 14, Ui.White);
             t.FontWeight = FontWeights.SemiBold;
@@ -358,7 +358,7 @@ namespace FENDANIX
             friendsSub.TextWrapping = TextWrapping.NoWrap;
             friendsSub.TextTrimming = TextTrimming.CharacterEllipsis;
             friendsPill = Pill(friendsPillText, Ui.RedWash);
-            friendsRow = StatusRow(Ui.Icon("M8,3 a3,3 0 1 1 0,6 a3,3 0 1 1 0,-6 M2,20 v-3 a6,6 0 0 1 12,0 v3 M17,4 a3,3 0 0 1 0,6 M17,13 a5,5 0 0 1 5,5 v2", 18, Ui.Sub),
+            friendsRow = StatusRow(Ui.Icon(Ui.IcFriends, 18, Ui.Sub),
                 friendsTitle, friendsSub, friendsPill, delegate { Show(Friends); });
             sp.Children.Add(friendsRow);
 
@@ -366,7 +366,7 @@ namespace FENDANIX
             gameText.Margin = new Thickness(0);
             gameText.TextWrapping = TextWrapping.NoWrap;
             gameText.TextTrimming = TextTrimming.CharacterEllipsis;
-            sp.Children.Add(StatusRow(Ui.Icon("M6,9 l6,6 l6,-6", 18, Ui.Sub), Ui.T("Launcher " + Program.Version, 13, Ui.White, true), gameText, null, null));
+            sp.Children.Add(StatusRow(Ui.Icon(IcLauncher, 18, Ui.Sub), Ui.T("Launcher " + Program.Version, 13, Ui.White, true), gameText, null, null));
             // Builds: the row starts collapsed.
             buildIcon = Ui.T("", 12, Ui.Green, false);
             Ui.Mark(buildIcon, "ok");

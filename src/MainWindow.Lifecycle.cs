@@ -29,7 +29,7 @@ namespace FENDANIX
         private int queueWaiting = -1;
         private readonly DispatcherTimer queueTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(15) };
         private readonly TextBlock queueText = Ui.T("", 16, Ui.White, true);
-        private readonly TextBlock queueNote = Ui.T("Keep the launcher open. The game starts by itself when your slot is ready.", 12, Ui.Mut);
+        private readonly TextBlock queueNote = Ui.T(QueueKeep, 12, Ui.Mut);
         private readonly TextBlock queueBig = Ui.Figures(Ui.H("", 40, Ui.White));
         private readonly StackPanel parkPicker = new StackPanel();
         private readonly ScrollViewer parkScroll = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto,

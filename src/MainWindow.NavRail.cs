@@ -265,11 +265,11 @@ namespace FENDANIX
             for (int i = 0; i < railLabels.Count; i++)
             {
                 var w = railLabels[i];
-                // On opening, each label fades in after FarExtraMs plus 28 ms per list index. The
-                // label at index 2, for example, starts at FarExtraMs + 56. On closing, every
-                // label fades in 140 ms with no delay.
-                Motion.To(w, UIElement.OpacityProperty, open ? 1 : 0, open ? 200 : 140, Motion.InOut, open ? FarExtraMs + 28 * i : 0);
-                Motion.To(Motion.Shift(w), TranslateTransform.XProperty, open ? 0 : -6, 300, Motion.Out, open ? FarExtraMs + 28 * i : 0);
+                // On opening, each label fades in after 40 ms plus 28 ms per list index. The
+                // label at index 2, for example, starts at 96 ms. On closing, every
+                // label fades out in 140 ms with no delay.
+                Motion.To(w, UIElement.OpacityProperty, open ? 1 : 0, open ? 200 : 140, Motion.InOut, open ? 40 + 28 * i : 0);
+                Motion.To(Motion.Shift(w), TranslateTransform.XProperty, open ? 0 : -6, 300, Motion.Out, open ? 40 + 28 * i : 0);
             }
         }
 
@@ -293,11 +293,11 @@ namespace FENDANIX
             var onSettings = step == Settings || step == Support;
             DrawGames();
             // Play is highlighted only when no other tab is active and the TB22 view is off.
-            tabBar.Children.Add(Tab("Play", "M7,4 v16 l13,-8 z", -1, !onFriends && !onClans && !onMembership && !onSettings && !OnTb22(step), 0));
+            tabBar.Children.Add(Tab("Play", Ui.IcPlay, -1, !onFriends && !onClans && !onMembership && !onSettings && !OnTb22(step), 0));
             // In the TB22 view, the Friends tab runs its own action instead of Show.
             if (OnTb22(step))
             {
-                tabBar.Children.Add(Tab("Friends", "M8,3 a3,3 0 1 1 0,6 a3,3 0 1 1 0,-6 M2,20 v-3 a6,6 0 0 1 12,0 v3 M17,4 a3,3 0 0 1 0,6 M17,13 a5,5 0 0 1 5,5 v2", Tb22Friends, step == Tb22Friends, Tb22Unread, () =>
+                tabBar.Children.Add(Tab("Friends", Ui.IcFriends, Tb22Friends, step == Tb22Friends, Tb22Unread, () =>
                 {
                     // Opening friends here requires the alpha unlock. Without it, the user gets a
                     // message instead.
@@ -307,7 +307,7 @@ namespace FENDANIX
             }
             else
             {
-                tabBar.Children.Add(Tab("Friends", "M8,3 a3,3 0 1 1 0,6 a3,3 0 1 1 0,-6 M2,20 v-3 a6,6 0 0 1 12,0 v3 M17,4 a3,3 0 0 1 0,6 M17,13 a5,5 0 0 1 5,5 v2", Friends, onFriends, social.Unread));
+                tabBar.Children.Add(Tab("Friends", Ui.IcFriends, Friends, onFriends, social.Unread));
             }
             tabBar.Children.Add(Tab("Clans", IcClans, Clans, onClans, 0));
             tabBar.Children.Add(Tab("Membership", IcMember, Membership, onMembership, 0));

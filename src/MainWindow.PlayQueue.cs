@@ -360,7 +360,7 @@ internal partial class MainWindow : Window {
             }
             // The choice survives up to two rosters that lack it. On the third, it falls back to
             // the automatic pick.
-            if (pickMisses < 3)
+            if (pickMisses < PickGoneAfter)
             {
                 return; // not verified missing yet; keep the player's choice
             }

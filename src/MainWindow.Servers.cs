@@ -144,7 +144,7 @@ internal partial class MainWindow : Window
             Motion.Pop(pill, at + 380, 0.6, 400, Motion.Spring);
         if (parkSignal.Child is Panel bars)
             for (int i = 0; i < bars.Children.Count; i++)
-                Motion.Grow(bars.Children[i], at + 260 + FarExtraMs * i, false, 500);
+                Motion.Grow(bars.Children[i], at + 260 + 40 * i, false, 500);
         Motion.Grow(repBar, at + 320, true, 900);
         if (homeFoot.Child is Panel foot)
             for (int i = 0; i < foot.Children.Count; i++)
@@ -164,7 +164,7 @@ internal partial class MainWindow : Window
                     "Discord", "News and runs", OpenDiscord),
                 Shortcut(IcBolt, Ui.Gold, Ui.GoldWash, "Skip the line", "PlayNow, TB+",
                     () => Show(Membership)),
-                Shortcut("M8,3 a3,3 0 1 1 0,6 a3,3 0 1 1 0,-6 M2,20 v-3 a6,6 0 0 1 12,0 v3 M17,4 a3,3 0 0 1 0,6 M17,13 a5,5 0 0 1 5,5 v2",
+                Shortcut(Ui.IcFriends,
                     Ui.B("#2EC4B6"), Ui.B("#242EC4B6"),
                     "Play together", social.Unread > 0 ? social.Unread + " waiting" : "Friends, invites",
                     () => Show(Friends)),
@@ -400,9 +400,9 @@ internal partial class MainWindow : Window
         for (int i = 0; i < bands.Length; i++)
         {
             var sp = new StackPanel { Orientation = Orientation.Horizontal, Margin = Ui.Th(0, 0, 18, 0) };
-            // The legend bars use a sample ping for each band. The last band uses 121 so it lands
-            // in "Laggy" whatever FarExtraMs is.
-            sp.Children.Add(Ui.Signal(i == 3 ? 121 : FarExtraMs * (i + 1)));
+            // The legend bars use a sample ping for each band. The last band uses 121, the first ping
+            // in "Laggy".
+            sp.Children.Add(Ui.Signal(i == 3 ? 121 : 40 * (i + 1)));
             TextBlock t = Ui.T(bands[i], 11.5, Ui.Mut, false);
             t.Margin = Ui.Th(7, 0, 0, 0);
             sp.Children.Add(t);

@@ -67,7 +67,7 @@ namespace FENDANIX {
                                           .Where(n => n.StartsWith("license.") && n.EndsWith(".txt"))
                                           .OrderBy(n => n)) {
                     using (StreamReader r = new StreamReader(asm.GetManifestResourceStream(res))) {
-                        all.Append("==== " + res.Substring(8, res.Length - Tb22) + " ====\r\n\r\n"
+                        all.Append("==== " + res.Substring(8, res.Length - 12) + " ====\r\n\r\n"
                             + r.ReadToEnd().Replace("\r\n", "\n").Replace("\n", "\r\n").Trim() + "\r\n\r\n");
                     }
                 }
@@ -134,7 +134,7 @@ namespace FENDANIX {
                     t.ToolTip = choice.Value;
                     g.Children.Add(t);
                     if (on) {
-                        UIElement tick = Ui.Icon("M5,12 l5,5 l10,-10", 13, Ui.Green);
+                        UIElement tick = Ui.Icon(Ui.IcCheck, 13, Ui.Green);
                         Grid.SetColumn(tick, 1); g.Children.Add(tick);
                     }
                     Border item = new Border() { Child = g, Padding = Ui.Th(10, 7, 10, 7),

@@ -69,7 +69,7 @@ namespace FENDANIX
                     VoiceTalk.Values.Select((v, i) => new KeyValuePair<string, string>(v, VoiceTalk.Labels[i])).ToList(),
                     VoiceTalk.Get(), VoiceTalk.Set),
                 SliderRow("Voice chat volume", "How loud other players are. Used from your next Play.",
-                    200, 5, FarMs, VoiceVolume.Get(), VoiceVolume.Set),
+                    200, 5, 100, VoiceVolume.Get(), VoiceVolume.Set),
                 ChoiceRow("Mute my mic key", "Press in game to mute or unmute your microphone.", keyList,
                     VoiceKeys.MuteKey(), VoiceKeys.SetMuteKey),
                 ChoiceRow("Mute who is talking key", "Mutes the player talking now. Press again within 5 s to undo.", keyList,

@@ -146,7 +146,7 @@ namespace FENDANIX
             }
             // The block ends once the server answers without one or has
             // been silent for five minutes.
-            if (answered || downtime == null || (DateTime.UtcNow - downtimeSeen).TotalMinutes > 5)
+            if (answered || downtime == null || (DateTime.UtcNow - downtimeSeen).TotalMinutes > DowntimeGraceMinutes)
             {
                 downtime = null;
                 return;

@@ -24,7 +24,7 @@ namespace FENDANIX {
       var back = new Border { Width = 26, Height = 26, CornerRadius = new CornerRadius(13),
         BorderThickness = new Thickness(1), Background = current ? Ui.White : done ? Ui.B("#1D2A1F") : Brushes.Transparent,
         BorderBrush = current ? Ui.White : done ? Ui.B("#3F6B47") : Ui.Control,
-        Child = done ? (UIElement)Ui.Icon("M5,12 l5,5 l10,-10", 13, Ui.Green) : Ui.Icon(icon, 14, current ? Ui.Ink : Ui.Mut) };
+        Child = done ? (UIElement)Ui.Icon(Ui.IcCheck, 13, Ui.Green) : Ui.Icon(icon, 14, current ? Ui.Ink : Ui.Mut) };
       var label = Ui.T(name, 14, (current || done) ? Ui.White : Ui.Sub, current);
       label.Margin = Ui.Th(10, 0, 0, 0);
       var inner = new StackPanel { Orientation = Orientation.Horizontal };

@@ -383,14 +383,14 @@ namespace FENDANIX
             alphaRows.Children.Clear();
             var head = Ui.H("Status", 15, Ui.White); head.FontWeight = FontWeights.SemiBold; head.Margin = Ui.Th(0, 0, 0, 4);
             alphaRows.Children.Add(head);
-            alphaRows.Children.Add(Tb22Row(Ui.Icon("M3,12 h4 l3,8 l4,-16 l3,8 h4", 20, Ui.Sub), "TB22 server",
+            alphaRows.Children.Add(Tb22Row(Ui.Icon(Ui.IcPulse, 20, Ui.Sub), "TB22 server",
                 status == null ? "Checking..." : (up ? status.Players + " of " + status.Capacity + " playing" : "Not answering"),
                 status == null ? null : (up ? "Online" : "Offline"),
                 up ? Ui.Green : Ui.Bad, up ? Ui.GreenWash : Ui.RedWash, null));
             // The Friends row appears only while the unlock is live.
             if (alphaUnlock.Live)
             {
-                alphaRows.Children.Add(Tb22Row(Ui.Icon("M8,3 a3,3 0 1 1 0,6 a3,3 0 1 1 0,-6 M2,20 v-3 a6,6 0 0 1 12,0 v3 M17,4 a3,3 0 0 1 0,6 M17,13 a5,5 0 0 1 5,5 v2", 18, Ui.Sub),
+                alphaRows.Children.Add(Tb22Row(Ui.Icon(Ui.IcFriends, 18, Ui.Sub),
                     "Friends", Tb22Unread > 0 ? Tb22Unread + " waiting" : "Add friends, join them in game", "Open",
                     Ui.B("#2EC4B6"), Ui.B("#242EC4B6"), OpenTb22Friends));
             }

@@ -372,7 +372,7 @@ internal partial class MainWindow : Window
       {
         Shortcut(IcChat, Ui.B("#8C96FF"), Ui.B("#295865F2"), "Discord", "News and runs", OpenTb22Discord),
         Shortcut(IcBolt, Ui.Gold, Ui.GoldWash, "Skip the line", "PlayNow, TB+", () => Show(Membership)),
-        Shortcut("M8,3 a3,3 0 1 1 0,6 a3,3 0 1 1 0,-6 M2,20 v-3 a6,6 0 0 1 12,0 v3 M17,4 a3,3 0 0 1 0,6 M17,13 a5,5 0 0 1 5,5 v2", Ui.B("#2EC4B6"), Ui.B("#242EC4B6"), "Play together",
+        Shortcut(Ui.IcFriends, Ui.B("#2EC4B6"), Ui.B("#242EC4B6"), "Play together",
           !alphaUnlock.Live ? "Friends, invites" : Tb22Unread > 0 ? Tb22Unread.ToString() + " waiting" : "QUARIREL friends",
           () =>
           {
