@@ -262,17 +262,17 @@ namespace FENDANIX
             // it then shows the "named when accepted" placeholder from Lineup.
             if (w.UsLineup.Count > 0 || w.ThemLineup.Count > 0)
             {
-                var beats = new Grid { Margin = Ui.Th(0, 12, 0, 0) };
-                beats.ColumnDefinitions.Add(new ColumnDefinition());
-                beats.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(16) });
-                beats.ColumnDefinitions.Add(new ColumnDefinition());
-                beats.Children.Add(Lineup("Your lineup [" + c.Tag + "]", w.UsLineup, w));
+                var lineups = new Grid { Margin = Ui.Th(0, 12, 0, 0) };
+                lineups.ColumnDefinitions.Add(new ColumnDefinition());
+                lineups.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(16) });
+                lineups.ColumnDefinitions.Add(new ColumnDefinition());
+                lineups.Children.Add(Lineup("Your lineup [" + c.Tag + "]", w.UsLineup, w));
                 // Without a known opponent there is no tag to show, so the heading falls back to
                 // plain text.
                 var right = Lineup(w.HasOpponent ? "[" + w.OppTag + "] lineup" : "Their lineup", w.ThemLineup, w);
                 Grid.SetColumn(right, 2);
-                beats.Children.Add(right);
-                col.Children.Add(beats);
+                lineups.Children.Add(right);
+                col.Children.Add(lineups);
             }
 
             var actions = new WrapPanel { Margin = Ui.Th(0, 14, 0, 0) };
@@ -334,8 +334,8 @@ namespace FENDANIX
                 Margin = Ui.Th(0, 0, 0, 12),
                 CornerRadius = new CornerRadius(16),
                 BorderThickness = new Thickness(1),
-                BorderBrush = (Brush)(tone == "good" ? Ui.B("#805FD38D") : Ui.B("#52F2B33D")),
-                Background = (Brush)new System.Windows.Media.LinearGradientBrush
+                BorderBrush = tone == "good" ? Ui.B("#805FD38D") : Ui.B("#52F2B33D"),
+                Background = new System.Windows.Media.LinearGradientBrush
                 {
                     StartPoint = new System.Windows.Point(0, 0),
                     EndPoint = new System.Windows.Point(0.6, 1),
@@ -433,7 +433,7 @@ namespace FENDANIX
             var key = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = Ui.Th(0, 4, 0, 0) };
             // The key repeats the same three brushes as the member dots, so the two must change
             // together.
-            foreach (var kv in new[] { Tuple.Create((Brush)Ui.Green, "in game"), Tuple.Create((Brush)Ui.Amber, "launcher"), Tuple.Create((Brush)Ui.B("#40F3EAD8"), "offline") })
+            foreach (var kv in new[] { Tuple.Create(Ui.Green, "in game"), Tuple.Create(Ui.Amber, "launcher"), Tuple.Create((Brush)Ui.B("#40F3EAD8"), "offline") })
             {
                 key.Children.Add(new System.Windows.Shapes.Ellipse { Width = 6, Height = 6, Fill = kv.Item1,
                     Margin = Ui.Th(0, 1, 6, 0), VerticalAlignment = VerticalAlignment.Center });
@@ -511,7 +511,7 @@ namespace FENDANIX
                 Child = row, Padding = Ui.Th(6, 4, 6, 4),
                 CornerRadius = new CornerRadius(8), Margin = Ui.Th(0, 0, 0, 2),
                 Background = r.You ? Ui.RedWash : System.Windows.Media.Brushes.Transparent,
-                BorderBrush = (Brush)(r.You ? Ui.B("#66E4221B") : System.Windows.Media.Brushes.Transparent),
+                BorderBrush = r.You ? Ui.B("#66E4221B") : System.Windows.Media.Brushes.Transparent,
                 BorderThickness = new Thickness(1)
             };
             System.Windows.Automation.AutomationProperties.SetName(

@@ -193,13 +193,12 @@ namespace FENDANIX
         {
             // The glow is cached as a bitmap and ignores hit testing, so it never takes clicks
             // meant for the play button beside it.
-            FrameworkElement f = new Border { CornerRadius = new CornerRadius(14), Margin = margin,
+            return new Border { CornerRadius = new CornerRadius(14), Margin = margin,
                 Background = Ui.Red, IsHitTestVisible = false, CacheMode = new BitmapCache(),
                 Effect = Ui.Follow(new System.Windows.Media.Effects.DropShadowEffect { Direction = 270,
                     ShadowDepth = depth, BlurRadius = blur, Opacity = opacity },
                     System.Windows.Media.Effects.DropShadowEffect.ColorProperty,
                     "#FF3B2F", "#4CC0FF") };
-            return f;
         }
 
         private void PlayHover(bool on)
@@ -277,11 +276,11 @@ namespace FENDANIX
             sp.Children.Add(serverBox);
 
             // VC balance plus your REP, in one row.
-            Image vcIcon2 = new Image { Source = CoinImage(), Width = 24, Height = 24,
+            Image vcIcon = new Image { Source = CoinImage(), Width = 24, Height = 24,
                 Effect = new System.Windows.Media.Effects.DropShadowEffect {
                     Color = Color.FromRgb(242, 179, 61), BlurRadius = 8, ShadowDepth = 2,
                     Direction = 270, Opacity = 0.35 } };
-            RenderOptions.SetBitmapScalingMode(vcIcon2, BitmapScalingMode.HighQuality);
+            RenderOptions.SetBitmapScalingMode(vcIcon, BitmapScalingMode.HighQuality);
             stVc.FontSize = 13; stVc.TextWrapping = TextWrapping.NoWrap;
             stRep.FontSize = 11.5; stRep.Foreground = Ui.Sub;
             stRep.FontWeight = FontWeights.Normal;
@@ -319,7 +318,7 @@ namespace FENDANIX
                 Padding = Ui.Th(6, 2, 0, 2), VerticalAlignment = VerticalAlignment.Center,
                 Visibility = Visibility.Collapsed,
                 ToolTip = "FENDANIX account: links when the game logs in" };
-            vcRow = StatusRow(vcIcon2, stVc, vcStack, linkPart, null);
+            vcRow = StatusRow(vcIcon, stVc, vcStack, linkPart, null);
             // The VC and REP pill fields both point to this one combined row, so any code that
             // hides or shows either one affects the whole row.
             vcPill = vcRow; repPill = vcRow;

@@ -11,7 +11,7 @@ namespace FENDANIX
     {
         FrameworkElement WindowButtons()
         {
-            var panel = new StackPanel
+            return new StackPanel
             {
                 Orientation = Orientation.Horizontal,
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Right,
@@ -22,7 +22,6 @@ namespace FENDANIX
                     Glyph("\uE8BB", "Close", Close, true),
                 }
             };
-            return panel;
         }
 
         Border Glyph(string glyph, string tip, Action click, bool danger)
@@ -108,13 +107,13 @@ namespace FENDANIX
             var logo = new Image { Source = Ui.Res("ui-tb.png", 128), Width = 32, Stretch = Stretch.Uniform, HorizontalAlignment = System.Windows.HorizontalAlignment.Left, VerticalAlignment = System.Windows.VerticalAlignment.Center, Margin = Ui.Th(4, 0, 0, 0), Effect = new DropShadowEffect { Color = Colors.Black, BlurRadius = 6, ShadowDepth = 2, Direction = 270, Opacity = 0.45 } };
             RenderOptions.SetBitmapScalingMode(logo, BitmapScalingMode.HighQuality);
             brand.Children.Add(logo);
-            var col2 = new StackPanel { Margin = Ui.Th(48, 0, 0, 0), VerticalAlignment = System.Windows.VerticalAlignment.Center };
+            var welcomeCol = new StackPanel { Margin = Ui.Th(48, 0, 0, 0), VerticalAlignment = System.Windows.VerticalAlignment.Center };
             welcomeLine.TextWrapping = TextWrapping.NoWrap;
             // Long names are trimmed to 140 pixels so they do not spill past the rail edge.
             welcomeName.MaxWidth = 140; welcomeName.TextTrimming = TextTrimming.CharacterEllipsis; welcomeName.Margin = Ui.Th(0, 2, 0, 0);
-            col2.Children.Add(welcomeLine);
-            col2.Children.Add(welcomeName);
-            brand.Children.Add(col2);
+            welcomeCol.Children.Add(welcomeLine);
+            welcomeCol.Children.Add(welcomeName);
+            brand.Children.Add(welcomeCol);
             railMarkRow = brand;
             top.Children.Add(brand);
             top.Children.Add(gamesBar);
@@ -140,7 +139,7 @@ namespace FENDANIX
             railHost.Children.Add(shade);
 
             // The welcome column goes in as entry 0, ahead of the account label AccountChip added.
-            railLabels.Insert(0, col2);
+            railLabels.Insert(0, welcomeCol);
             // Labels start hidden to match the closed rail state.
             foreach (var w in railLabels) w.Opacity = 0;
             railPanel.MouseEnter += (s, e) => RailOpen(true);

@@ -401,16 +401,16 @@ internal partial class MainWindow : Window {
         var away = measured.OrderBy(ShownPing).First();
         var fastestThere = there.OrderBy(ShownPing).First();
 
-        int there_ = ShownPing(fastestThere), away_ = ShownPing(away);
+        int thereMs = ShownPing(fastestThere), awayMs = ShownPing(away);
         // The note is skipped when the fastest park is already in the friend's region, or when the
         // friend's best park is under FarMs and no more than FarExtraMs slower than the player's
         // fastest.
-        if (away.Region == region || (there_ < FarMs && there_ <= away_ + FarExtraMs))
+        if (away.Region == region || (thereMs < FarMs && thereMs <= awayMs + FarExtraMs))
         {
             return null;
         }
-        return "Your friend is on " + fastestThere.Name + ": about " + there_ + " ms from you (your fastest, "
-            + away.Name + ", is " + away_ + " ms). A high ping makes the game lag for you and everyone in it.";
+        return "Your friend is on " + fastestThere.Name + ": about " + thereMs + " ms from you (your fastest, "
+            + away.Name + ", is " + awayMs + " ms). A high ping makes the game lag for you and everyone in it.";
     }
 
     async void SelectPark(string id)

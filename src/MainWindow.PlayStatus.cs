@@ -48,8 +48,8 @@ internal partial class MainWindow : Window {
         stPlayers.Text = live == null || downtime != null ? "–" : live.Online + " / " + live.Cap;
         RailState();
         //Everyone waiting, summed over the parks' lines
-        int queued = live == null ? 0 : live.Servers != null ? live.Servers.Sum(s => Max(0, s.Waiting)) : live.Queue != null ? live.Queue.Waiting : 0;
-        stQueue.Text = queued > 0 ? queued + " in queue" : "";
+        int waiting = live == null ? 0 : live.Servers != null ? live.Servers.Sum(s => Max(0, s.Waiting)) : live.Queue != null ? live.Queue.Waiting : 0;
+        stQueue.Text = waiting > 0 ? waiting + " in queue" : "";
         stQueue.Visibility = stSep.Visibility = stQueue.Text == "" ? Visibility.Collapsed : Visibility.Visible;
         //The rep bar reads the server's own thresholds. A negative NextAt means the top level and a full bar
         double done = 0;
@@ -94,9 +94,9 @@ internal partial class MainWindow : Window {
     void LeadSentence(ParkInfo park, bool auto) {
         leadLine.Inlines.Clear();
         Action<string> plain = t => leadLine.Inlines.Add(new Run(t) { });
-        Action<string> street = t => leadLine.Inlines.Add(new Run(t) { FontWeight = FontWeights.SemiBold, Foreground = Ui.White });
+        Action<string> strong = t => leadLine.Inlines.Add(new Run(t) { FontWeight = FontWeights.SemiBold, Foreground = Ui.White });
         if (downtime != null) {
-            street(downtime.Title + ".");
+            strong(downtime.Title + ".");
             // When() is called twice, once for the capitalised first character and once for the
             // rest. An empty result would throw on [0].
             plain(" " + char.ToUpperInvariant(downtime.When(DateTime.UtcNow)[0]) + downtime.When(DateTime.UtcNow).Substring(1) + ".");
@@ -105,11 +105,11 @@ internal partial class MainWindow : Window {
         if (live == null) { plain("Checking the FENDANIX servers."); return; }
         if (queued) {
             plain("You're in line" + (park == null ? "" : " for "));
-            if (park != null) street(park.Name);
+            if (park != null) strong(park.Name);
             plain(". Your place is lost if you leave.");
             return;
         }
-        street(live.Online.ToString("N0"));
+        strong(live.Online.ToString("N0"));
         plain(live.Online == 1 ? " player is on right now." : " players are on right now.");
         // Without per-park data no destination can be named, so the sentence stops at the player
         // count.
@@ -117,7 +117,7 @@ internal partial class MainWindow : Window {
         if (park == null) { plain(" No park is online right now."); return; }
         int shown = ShownPing(park);
         plain(auto ? " Auto picks " : " You're going to ");
-        street(park.Name);
+        strong(park.Name);
         // A negative ping means none is known, and the distance clause is left out.
         plain((shown >= 0 ? ", " + shown + " ms from you" : "") + (park.Full ? ", and Play joins its line." : "."));
     }

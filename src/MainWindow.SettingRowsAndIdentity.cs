@@ -191,12 +191,12 @@ namespace FENDANIX {
             Grid.SetColumn(track, 1);
             g.Children.Add(track);
 
-            TextBlock shownt = Ui.T("", 13, Ui.White, true);
-            shownt.FontFamily = Ui.Display; Ui.Tight(shownt); Ui.Figures(shownt);
-            shownt.Width = 46; shownt.TextAlignment = TextAlignment.Right; shownt.VerticalAlignment = VerticalAlignment.Center;
-            shownt.Margin = Ui.Th(6, 0, 4, 0);
-            Grid.SetColumn(shownt, 2);
-            g.Children.Add(shownt);
+            TextBlock valueText = Ui.T("", 13, Ui.White, true);
+            valueText.FontFamily = Ui.Display; Ui.Tight(valueText); Ui.Figures(valueText);
+            valueText.Width = 46; valueText.TextAlignment = TextAlignment.Right; valueText.VerticalAlignment = VerticalAlignment.Center;
+            valueText.Margin = Ui.Th(6, 0, 4, 0);
+            Grid.SetColumn(valueText, 2);
+            g.Children.Add(valueText);
 
             // An out-of-range starting value is clamped before it is first drawn or compared.
             int value = Math.Max(0, Math.Min(max, current));
@@ -205,7 +205,7 @@ namespace FENDANIX {
                         double wide = span * value / max;
                         lit.Width = wide;
                         knob.Margin = Ui.Th(wide, 0, 0, 0);
-                        shownt.Text = value + "%";
+                        valueText.Text = value + "%";
                         AutomationProperties.SetHelpText(track, value + "%");
                     };
             // saved holds the last value reported, so pick runs only on a real change and not on
@@ -293,7 +293,7 @@ namespace FENDANIX {
             // one bold run. The welcome is its line only when there is a name to welcome.
             welcomeLine.Text = name == "" ? "Welcome to" : "Welcome to TB,";
             welcomeName.Text = name == "" ? "FENDANIX" : name.ToUpperInvariant();
-            welcomeName.ToolTip = name == "" ? (string)null : name;
+            welcomeName.ToolTip = name == "" ? null : name;
             chipRole.Text = tier != "" ? tier
                 : (live != null && live.Account != null ? live.Account.Level
                    : (name == "" ? "Not signed in" : "FENDANIX player"));

@@ -299,12 +299,12 @@ namespace FENDANIX
             var slide = Motion.Shift(knob);                            // the knob slides between the two sides
             slide.X = on ? 16 : 0;
 
-            var pos = new Grid { Width = 38, Height = 22 };
-            pos.Children.Add(new Border { CornerRadius = new CornerRadius(11), Background = Ui.Control });
-            pos.Children.Add(red);
-            pos.Children.Add(knob);
+            var track = new Grid { Width = 38, Height = 22 };
+            track.Children.Add(new Border { CornerRadius = new CornerRadius(11), Background = Ui.Control });
+            track.Children.Add(red);
+            track.Children.Add(knob);
 
-            var sw = new Border { Child = pos, CornerRadius = new CornerRadius(13),
+            var sw = new Border { Child = track, CornerRadius = new CornerRadius(13),
                 BorderThickness = new Thickness(2), BorderBrush = Brushes.Transparent,   // swapped on focus
                 Padding = new Thickness(0), Margin = Ui.Th(12, 0, 0, 0), Cursor = Cursors.Hand,
                 Focusable = true, FocusVisualStyle = null, VerticalAlignment = VerticalAlignment.Center };

@@ -78,17 +78,17 @@ namespace FENDANIX
         async void CheckServer()
         {
             if (closed || queued || queueBusy || serverBusy || roleBusy || signInBusy || playBusy || WindowState == WindowState.Minimized) return;
-            string tb = Installer.LauncherIniText(game == null ? "" : game.Dir);
-            string host = Ini.Get(tb, "host");
+            string ini = Installer.LauncherIniText(game == null ? "" : game.Dir);
+            string host = Ini.Get(ini, "host");
             int port;
-            if (host == "" || !int.TryParse(Ini.Get(tb, "port"), out port))
+            if (host == "" || !int.TryParse(Ini.Get(ini, "port"), out port))
             {
                 srvDot.Fill = Ui.Mut;
                 srvText.Text = "No server set";
                 ApplyStatus(null);
                 return;
             }
-            Api.Configure(tb);
+            Api.Configure(ini);
             serverBusy = true;
             // An epoch taken before the await. If statusEpoch moves while the request is out, the
             // answer is stale and is dropped at the check after the await.
@@ -241,9 +241,9 @@ namespace FENDANIX
         async void PollNotice()
         {
             if (closed || noticeBusy || !gameRunning()) return;
-            string tb = Installer.LauncherIniText(game == null ? "" : game.Dir);
-            if (Ini.Get(tb, "host") == "") return;
-            Api.Configure(tb);
+            string ini = Installer.LauncherIniText(game == null ? "" : game.Dir);
+            if (Ini.Get(ini, "host") == "") return;
+            Api.Configure(ini);
             noticeBusy = true;
             try
             {
@@ -367,10 +367,9 @@ namespace FENDANIX
             // A card is tagged as guard by comparing its title with the notice titles, so other
             // callers that reuse those exact titles are tagged too.
             bool guard = title == NoticeTitle("cheat") || title == NoticeTitle("anticheat") || title == NoticeTitle("banned");
-            // This local live shadows the status field inside this method.
-            bool live = accent == Ui.Green;
-            Color hue = bad ? Color.FromRgb(228, 34, 27) : live ? Color.FromRgb(63, 184, 110) : Color.FromRgb(242, 166, 59);
-            Color hot = bad ? Color.FromRgb(255, 122, 107) : live ? Color.FromRgb(140, 232, 174) : Color.FromRgb(255, 200, 107);
+            bool good = accent == Ui.Green;
+            Color hue = bad ? Color.FromRgb(228, 34, 27) : good ? Color.FromRgb(63, 184, 110) : Color.FromRgb(242, 166, 59);
+            Color hot = bad ? Color.FromRgb(255, 122, 107) : good ? Color.FromRgb(140, 232, 174) : Color.FromRgb(255, 200, 107);
             Color dark = ((SolidColorBrush)Ui.Sheet).Color;
 
             var stack = new StackPanel { Width = 372 };
@@ -404,7 +403,7 @@ namespace FENDANIX
                 }
             });
             var mark = Ui.Icon(bad ? "M12,3 L20,6 V12 C20,16.5 16.6,20 12,21 C7.4,20 4,16.5 4,12 V6 Z M9.5,9.5 L14.5,14.5 M14.5,9.5 L9.5,14.5"
-                                  : live ? "M12,3 L20,6 V12 C20,16.5 16.6,20 12,21 C7.4,20 4,16.5 4,12 V6 Z M8.8,12.2 L11.2,14.6 L15.4,9.8"
+                                  : good ? "M12,3 L20,6 V12 C20,16.5 16.6,20 12,21 C7.4,20 4,16.5 4,12 V6 Z M8.8,12.2 L11.2,14.6 L15.4,9.8"
                                   : "M12,3 L20,6 V12 C20,16.5 16.6,20 12,21 C7.4,20 4,16.5 4,12 V6 Z M12,8.5 V13 M12,16 V16.01",
                                30, new SolidColorBrush(hot));
             mark.HorizontalAlignment = HorizontalAlignment.Center;
@@ -443,15 +442,15 @@ namespace FENDANIX
             headline.TextAlignment = TextAlignment.Center;
             headline.HorizontalAlignment = HorizontalAlignment.Center;
             text.Children.Add(headline);
-            var body_ = Ui.T(body, 14, Ui.Sub);
-            body_.TextWrapping = TextWrapping.Wrap;
-            body_.TextAlignment = TextAlignment.Center;
-            body_.Margin = Ui.Th(0, 10, 0, 0);
+            var bodyText = Ui.T(body, 14, Ui.Sub);
+            bodyText.TextWrapping = TextWrapping.Wrap;
+            bodyText.TextAlignment = TextAlignment.Center;
+            bodyText.Margin = Ui.Th(0, 10, 0, 0);
             // An exact line rhythm: WPF leaves daylight between loosely stacked
             // lines, so pin the stride to the size the design wants.
-            body_.LineHeight = 20;
-            body_.LineStackingStrategy = LineStackingStrategy.BlockLineHeight;
-            text.Children.Add(body_);
+            bodyText.LineHeight = 20;
+            bodyText.LineStackingStrategy = LineStackingStrategy.BlockLineHeight;
+            text.Children.Add(bodyText);
             stack.Children.Add(text);
 
             // Declared before done so the closure can remove the scrim that is assigned further

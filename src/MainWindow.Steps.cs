@@ -24,7 +24,7 @@ namespace FENDANIX {
       var back = new Border { Width = 26, Height = 26, CornerRadius = new CornerRadius(13),
         BorderThickness = new Thickness(1), Background = current ? Ui.White : done ? Ui.B("#1D2A1F") : Brushes.Transparent,
         BorderBrush = current ? Ui.White : done ? Ui.B("#3F6B47") : Ui.Control,
-        Child = done ? (UIElement)Ui.Icon(Ui.IcCheck, 13, Ui.Green) : Ui.Icon(icon, 14, current ? Ui.Ink : Ui.Mut) };
+        Child = done ? Ui.Icon(Ui.IcCheck, 13, Ui.Green) : Ui.Icon(icon, 14, current ? Ui.Ink : Ui.Mut) };
       var label = Ui.T(name, 14, (current || done) ? Ui.White : Ui.Sub, current);
       label.Margin = Ui.Th(10, 0, 0, 0);
       var inner = new StackPanel { Orientation = Orientation.Horizontal };
@@ -112,7 +112,7 @@ namespace FENDANIX {
       bool sidePage = s >= Friends && s <= Tb22Friends;
       bool friendsPage = s == Friends || s == Tb22Friends;
       next.Visibility = Aux(s) ? Visibility.Collapsed : Visibility.Visible;
-      if (friendsPage) friendsPane.Content = s == Tb22Friends ? (UIElement)tb22FriendsView : friendsView;
+      if (friendsPage) friendsPane.Content = s == Tb22Friends ? tb22FriendsView : friendsView;
       friendsPane.Visibility = friendsPage ? Visibility.Visible : Visibility.Collapsed;
       pageScroll.Visibility = friendsPage ? Visibility.Collapsed : Visibility.Visible;
       footCard.Visibility = sidePage || s == Play ? Visibility.Collapsed : Visibility.Visible;
@@ -171,7 +171,7 @@ namespace FENDANIX {
       msg.MaxWidth = step == Play ? 340 : double.PositiveInfinity;
       msg.HorizontalAlignment = HorizontalAlignment.Left;
       msg.Visibility = text == "" ? Visibility.Collapsed : Visibility.Visible;
-      Panel want = step == Play ? (Panel)playNotes : content;
+      Panel want = step == Play ? playNotes : content;
       // msg moves between content and playNotes, so it is detached before being added; a second
       // parent would throw.
       if (text != "" && !ReferenceEquals(msg.Parent, want)) { Detach(msg); want.Children.Add(msg); }
@@ -209,9 +209,9 @@ namespace FENDANIX {
       if (live != null && live.Account != null)
         content.Children.Add(Ui.Row("ok", "FENDANIX account: " + live.Account.Name, "linked", null));
       if (live != null && live.SignedIn) {
-        var out_ = new Btn("Sign out", false) { HorizontalAlignment = HorizontalAlignment.Left };
-        out_.Click = () => DoSignOut();
-        content.Children.Add(out_);
+        var signOut = new Btn("Sign out", false) { HorizontalAlignment = HorizontalAlignment.Left };
+        signOut.Click = () => DoSignOut();
+        content.Children.Add(signOut);
       }
       var locked = Locked();
       if (locked != null && statusKnown) Say(locked, live != null && live.HasDiscord && !live.DiscordLinked || (live == null && downtime != null));

@@ -248,9 +248,9 @@ internal partial class MainWindow : Window
     if (closed || mine != alphaWatch || alphaBusy)
       return;
     alphaNote = Tb22Play.WatchNote(started);
-    // Only the default Tb22Start value is treated as a good outcome; any other value turns the
+    // Only Tb22Start.Started is treated as a good outcome; any other value turns the
     // note red.
-    alphaNoteBad = started != default(Tb22Start);
+    alphaNoteBad = started != Tb22Start.Started;
     if (step == Quarirel)
       DrawAlpha();
   }
