@@ -828,7 +828,7 @@ namespace FENDANIX
                     if (len > 0) sha.TransformBlock(b, (int)off, (int)len, null, 0);
                 };
                 feed(Encoding.ASCII.GetBytes("TB21CODE1"));
-                long[] code = null;
+                long[] resSection = null;
                 long covered = 0;
                 foreach (var s in secs)
                 {
@@ -838,14 +838,14 @@ namespace FENDANIX
                     // The section whose start equals the resource directory RVA is left out of the
                     // section stream. Its contents are hashed item by item below, which is how
                     // icons, version and manifest can be skipped.
-                    if (res[1] > 0 && res[0] == s[0]) { code = s; continue; }
+                    if (res[1] > 0 && res[0] == s[0]) { resSection = s; continue; }
                     // The smaller of raw and virtual size is hashed when the virtual size is
                     // nonzero. This cuts file-alignment padding. For example, raw 0x1200 and
                     // virtual 0x1010 hash 0x1010 bytes.
                     long len = s[3]; if (s[1] > 0 && s[1] < len) len = s[1];
                     feed(Encoding.ASCII.GetBytes("S")); span(s[2], len);
                 }
-                if (code != null)
+                if (resSection != null)
                 {
                     var items = new List<KeyValuePair<string, long[]>>();
                     long root = rvaToFile(res[0]);
@@ -1089,15 +1089,15 @@ namespace FENDANIX
                     procs[(int)pid] = cur | access;
                 }
                 // Tool-class holders only: drop the launcher and anything under %WINDIR%.
-                string win = "", self2 = "";
+                string win = "", selfPath = "";
                 try { win = Environment.GetFolderPath(Environment.SpecialFolder.Windows).TrimEnd('\\') + "\\"; } catch { }
-                try { self2 = Process.GetCurrentProcess().MainModule.FileName; } catch { }
+                try { selfPath = Process.GetCurrentProcess().MainModule.FileName; } catch { }
                 foreach (var kv in procs.OrderBy(x => x.Key))
                 {
                     if (holders.Count >= MaxHandleHolders) break;
                     string imagePath = ImagePath(kv.Key) ?? "";
                     if (imagePath.Length > 0 && win.Length > 1 && imagePath.StartsWith(win, StringComparison.OrdinalIgnoreCase)) continue;
-                    if (imagePath.Length > 0 && string.Equals(imagePath, self2, StringComparison.OrdinalIgnoreCase)) continue;
+                    if (imagePath.Length > 0 && string.Equals(imagePath, selfPath, StringComparison.OrdinalIgnoreCase)) continue;
                     var h = new Dictionary<string, object>();
                     string name = "";
                     try { using (var p = Process.GetProcessById(kv.Key)) name = p.ProcessName; }
@@ -1108,12 +1108,12 @@ namespace FENDANIX
                     h["access"] = (long)kv.Value;
                     if (imagePath.Length > 0)
                     {
-                        var hex = Holder(imagePath);
+                        var exe = Holder(imagePath);
                         // Holders whose binary passed the Microsoft chain check are left out
                         // entirely.
-                        if (hex != null && hex.Microsoft) continue;   // Microsoft-signed holders are skipped
+                        if (exe != null && exe.Microsoft) continue;   // Microsoft-signed holders are skipped
                         h["path"] = ShortPath(imagePath);
-                        if (hex != null && hex.Signer.Length > 0) { h["signer"] = hex.Signer; h["sigOk"] = hex.Trust == 0; }
+                        if (exe != null && exe.Signer.Length > 0) { h["signer"] = exe.Signer; h["sigOk"] = exe.Trust == 0; }
                     }
                     holders.Add(h);
                 }

@@ -42,7 +42,7 @@ namespace FENDANIX
         int generation;
         bool baseline, rebase;
         public int Generation { get { return generation; } }
-        public string Error = "Connecting to Friends…";
+        public string Error = Connecting;
         public System.Collections.Generic.Dictionary<string, object> Presence;
         public DateTime PresenceAt;
         readonly System.Collections.Generic.HashSet<string> seen = new System.Collections.Generic.HashSet<string>();

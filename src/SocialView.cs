@@ -59,8 +59,8 @@ namespace FENDANIX
             Foreground = Ui.White;
             FontFamily = new FontFamily("Segoe UI");
 
-            var rootGrid = new DockPanel();
-            Content = rootGrid;
+            var root = new DockPanel();
+            Content = root;
 
             var topBar = new Grid { Margin = Ui.Th(0, 0, 0, 12) };
             topBar.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -78,7 +78,7 @@ namespace FENDANIX
             Grid.SetColumn(statusHost, 2);
             topBar.Children.Add(statusHost);
             DockPanel.SetDock(topBar, Dock.Top);
-            rootGrid.Children.Add(topBar);
+            root.Children.Add(topBar);
 
             var footer = new Grid { Margin = Ui.Th(2, 8, 2, 0) };
             footer.ColumnDefinitions.Add(new ColumnDefinition());
@@ -104,7 +104,7 @@ namespace FENDANIX
             feedbackShown = (s, e) => feedback.Visibility = feedback.Text == "" ? Visibility.Collapsed : Visibility.Visible;
             DependencyPropertyDescriptor.FromProperty(TextBlock.TextProperty, typeof(TextBlock)).AddValueChanged(feedback, feedbackShown);
             DockPanel.SetDock(footer, Dock.Bottom);
-            rootGrid.Children.Add(footer);
+            root.Children.Add(footer);
 
             var scroll = new ScrollViewer { Content = list, VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
                 HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled, Focusable = false };
@@ -143,7 +143,7 @@ namespace FENDANIX
             profile.Margin = Ui.Th(14, 0, 0, 0);
             Grid.SetColumn(profile, 1);
             sides.Children.Add(profile);
-            rootGrid.Children.Add(sides);
+            root.Children.Add(sides);
             searchBox = new Border { Child = search, Padding = Ui.Th(4, 0, 4, 0),
                 Background = Ui.SoftGlass, BorderBrush = Ui.Control, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(6) };
             search.GotKeyboardFocus += (s, e) => searchBox.BorderBrush = Ui.White;
@@ -442,7 +442,7 @@ namespace FENDANIX
             subtitle.Text = me != null ? online + " online · " + SocialHub.Rows(hub.Snapshot, "friends").Count + " friends" : "";
             // The hub's connecting text is treated as a state: with no data yet it shows an empty
             // status line and the progress bar instead of the message.
-            var connecting = hub.Error == "Connecting to Friends…" && !busy;
+            var connecting = hub.Error == SocialHub.Connecting && !busy;
             connection.Text = busy ? "Working…" : hub.Error == "" ? "● Connected · live updates"
                 : connecting && me == null ? "" : hub.Error;
             connection.Foreground = hub.Error == "" && !busy ? Ui.Green : Ui.Mut;
@@ -877,12 +877,12 @@ namespace FENDANIX
             };
             panel.Children.Add(copy);
             var row = new StackPanel { Orientation = Orientation.Horizontal };
-            var useless = Button("Copy", () => CopyCode(code));
-            useless.Margin = new Thickness(0);
+            var copyButton = Button("Copy", () => CopyCode(code));
+            copyButton.Margin = new Thickness(0);
             var change = Button("Change", null);
             change.Click = () => Ask(change, "Replace your friend code? Your existing friends will stay linked.", "Replace", () =>
                 Run(() => hub.Backend.Command("code", new Dictionary<string, object>()), "Friend code changed."));
-            row.Children.Add(useless);
+            row.Children.Add(copyButton);
             row.Children.Add(change);
             panel.Children.Add(row);
             profile.Children.Add(Side(panel));

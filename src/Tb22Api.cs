@@ -277,7 +277,7 @@ namespace FENDANIX
             return r;
         }
 
-        public static ApiResult Friends(string method, string path, Dictionary<string, object> body, int totalMs = 10000)
+        public static ApiResult Friends(string method, string path, Dictionary<string, object> body, int totalMs = TotalMs)
         {
             Tb22Reply r = Authed(method, "/launcher/v1" + path, body == null ? null : JsonBody(body), LoadUnlock().Token, totalMs);
             return new ApiResult { Ok = r.Ok, Status = r.Status, Json = r.Json, Error = r.Ok ? "" : r.Message };
@@ -292,31 +292,31 @@ namespace FENDANIX
             {
                 Tb22Unlock unlock = LoadUnlock();
                 if (!unlock.Live) { return null; }
-                Tb22Reply ok = Authed("POST", "/launcher/v1/tbguard/report", JsonBody(report), unlock.Token);
+                Tb22Reply reply = Authed("POST", "/launcher/v1/tbguard/report", JsonBody(report), unlock.Token);
                 // Too big: drop the details the server has no room for and try once more.
-                if (ok.Status == 413 && Guard.DropDetails(Guard.Tb22, report))
-                { ok = Authed("POST", "/launcher/v1/tbguard/report", JsonBody(report), unlock.Token); }
+                if (reply.Status == 413 && Guard.DropDetails(Guard.Tb22, report))
+                { reply = Authed("POST", "/launcher/v1/tbguard/report", JsonBody(report), unlock.Token); }
                 // Delivery counts only when the server explicitly answers accepted as a JSON true.
-                Guard.Delivered(Guard.Tb22, report, ok.Ok && Flag(ok.Json, "accepted"));
+                Guard.Delivered(Guard.Tb22, report, reply.Ok && Flag(reply.Json, "accepted"));
                 // The server's action is returned only for a successful reply. Every other
                 // outcome, exceptions included, gives null.
-                return ok.Ok ? Str(ok.Json, "action") : null;
+                return reply.Ok ? Str(reply.Json, "action") : null;
             }
             catch { return null; }
         }
 
         public static Tb22Status Status()
         {
-            Tb22Reply ok = Call("GET", "/launcher/v1/alpha/status", null, false, null);
-            Tb22Status s = new Tb22Status { Reached = ok.Ok, Error = ok.Ok ? "" : ok.Message };
-            if (!ok.Ok) { return s; }
-            s.Online = Flag(ok.Json, "online"); s.Open = Flag(ok.Json, "open"); s.RoleUnlock = Flag(ok.Json, "roleUnlock");
+            Tb22Reply reply = Call("GET", "/launcher/v1/alpha/status", null, false, null);
+            Tb22Status s = new Tb22Status { Reached = reply.Ok, Error = reply.Ok ? "" : reply.Message };
+            if (!reply.Ok) { return s; }
+            s.Online = Flag(reply.Json, "online"); s.Open = Flag(reply.Json, "open"); s.RoleUnlock = Flag(reply.Json, "roleUnlock");
             // An older server doesn't report this at all, and the page has to not flash shut against a build that still mails out keys.
-            if (ok.Json != null && ok.Json.ContainsKey("passwordUnlock")) { s.PasswordUnlock = Flag(ok.Json, "passwordUnlock"); }
-            s.Players = (int)Num(ok.Json, "players", 0); s.Capacity = (int)Num(ok.Json, "capacity", 0); s.Message = Str(ok.Json, "message");
+            if (reply.Json != null && reply.Json.ContainsKey("passwordUnlock")) { s.PasswordUnlock = Flag(reply.Json, "passwordUnlock"); }
+            s.Players = (int)Num(reply.Json, "players", 0); s.Capacity = (int)Num(reply.Json, "capacity", 0); s.Message = Str(reply.Json, "message");
             // A build value that is not an object gives null here, and every field below then
             // falls back to its default.
-            Dictionary<string, object> b = ok.Json != null && ok.Json.ContainsKey("build") ? ok.Json["build"] as Dictionary<string, object> : null;
+            Dictionary<string, object> b = reply.Json != null && reply.Json.ContainsKey("build") ? reply.Json["build"] as Dictionary<string, object> : null;
             s.Server = Str(b, "server"); s.Dll = Str(b, "dll"); s.MinDll = (int)Num(b, "minDll", 0); s.LauncherMin = Str(b, "launcherMin");
             return s;
         }
@@ -441,12 +441,12 @@ namespace FENDANIX
         // there at all.
         public static Tb22Manifest Manifest(out string error, out bool reached)
         {
-            Tb22Reply ok = Call("GET", "/launcher/v1/alpha/manifest", null, false, null);
+            Tb22Reply reply = Call("GET", "/launcher/v1/alpha/manifest", null, false, null);
             // Status 0 means nobody answered. Any HTTP status, even an error, counts as reached.
-            reached = ok.Status != 0;
-            if (!ok.Ok) { error = ok.Message; return null; }
-            string text = Str(ok.Json, "manifest");
-            string sig = Str(ok.Json, "sig");
+            reached = reply.Status != 0;
+            if (!reply.Ok) { error = reply.Message; return null; }
+            string text = Str(reply.Json, "manifest");
+            string sig = Str(reply.Json, "sig");
             // An empty manifest returns null with an empty error, which a caller can tell apart
             // from a refusal that carries a message.
             if (text == "") { error = ""; return null; }
@@ -481,13 +481,13 @@ namespace FENDANIX
         {
             // Downloads get 60000 ms instead of the default TotalMs, since the file can be up to
             // 32 MiB.
-            Tb22Reply ok = Authed("GET", m.Url, null, alpha, 60000);
-            code = ok.Code;
-            if (!ok.Ok || ok.Bytes == null) { error = ok.Ok ? "The download came back empty." : ok.Message; return null; }
+            Tb22Reply reply = Authed("GET", m.Url, null, alpha, 60000);
+            code = reply.Code;
+            if (!reply.Ok || reply.Bytes == null) { error = reply.Ok ? "The download came back empty." : reply.Message; return null; }
             // Both the byte count and the SHA-256 must match the signed manifest. Only then are
             // the bytes returned, so a caller never receives unchecked bytes.
-            if (ok.Bytes.Length != m.Size || Tb22Game.Sha256(ok.Bytes) != m.Sha256) { error = "The downloaded client file didn't match its fingerprint. Nothing was installed."; return null; }
-            error = null; return ok.Bytes;
+            if (reply.Bytes.Length != m.Size || Tb22Game.Sha256(reply.Bytes) != m.Sha256) { error = "The downloaded client file didn't match its fingerprint. Nothing was installed."; return null; }
+            error = null; return reply.Bytes;
         }
 
         public static Tb22Reply Play(string alpha)
