@@ -111,12 +111,12 @@ internal sealed class Atmosphere : Canvas
             SpreadMethod = GradientSpreadMethod.Repeat
         };
         // One hard-edged line, one pixel wide, at 58 of every 170 pixels along the axis.
-        var line = Color(0, slashOn.R, slashOn.G, slashOn.B);
+        var clear = Color(0, slashOn.R, slashOn.G, slashOn.B);
         var mark = slashOn;
         foreach (var stop in new[] {
-            Tuple.Create(line, 0.00), Tuple.Create(line, 58.0 / 170),
+            Tuple.Create(clear, 0.00), Tuple.Create(clear, 58.0 / 170),
             Tuple.Create(mark, 58.0 / 170), Tuple.Create(mark, 59.0 / 170),
-            Tuple.Create(line, 59.0 / 170), Tuple.Create(line, 1.00) })
+            Tuple.Create(clear, 59.0 / 170), Tuple.Create(clear, 1.00) })
                 axis.GradientStops.Add(new GradientStop(stop.Item1, stop.Item2));
         // Drawn at full scale, because a one-pixel line would blur or vanish at half resolution.
         var rule = Picture(axis, 980, 648, 1);
@@ -226,13 +226,13 @@ internal sealed class Atmosphere : Canvas
         art.Opacity = fade[0];
         // Scaling happens about the image's center, so the light grows in place.
         art.RenderTransformOrigin = new Point(0.5, 0.5);
-        var shape = new TranslateTransform();
+        var drift = new TranslateTransform();
         var size = new ScaleTransform();
         var pose = new TransformGroup();
         // Translate outside scale, as WPF composes them, so growth does not pull the light off
         // its path.
         pose.Children.Add(size);
-        pose.Children.Add(shape);
+        pose.Children.Add(drift);
         art.RenderTransform = pose;
         Place(room, art, left, top);
 
@@ -244,8 +244,8 @@ internal sealed class Atmosphere : Canvas
             RepeatBehavior = RepeatBehavior.Forever,
             EasingFunction = Motion.InOut
         };
-        Add(leg(0, mx), shape, TranslateTransform.XProperty);
-        Add(leg(0, my), shape, TranslateTransform.YProperty);
+        Add(leg(0, mx), drift, TranslateTransform.XProperty);
+        Add(leg(0, my), drift, TranslateTransform.YProperty);
         Add(leg(1, grow), size, ScaleTransform.ScaleXProperty);
         Add(leg(1, grow), size, ScaleTransform.ScaleYProperty);
 

@@ -25,15 +25,15 @@ namespace FENDANIX {
     /// </summary>
     private static bool NullPadding(FileStream file, long end) {
       file.Position = 0; byte[] buffer = new byte[65536];
-      byte[] trimmed = Encoding.ASCII.GetBytes("null,"); bool open = false; int remainder = 0; long padding = 0; long remaining = end;
+      byte[] entry = Encoding.ASCII.GetBytes("null,"); bool open = false; int matched = 0; long padding = 0; long remaining = end;
       while (remaining > 0) {
         int read = file.Read(buffer, 0, (int)Math.Min(remaining, buffer.Length)); if (read == 0) return false; remaining -= read;
         for (int j = 0; j < read; j++) { byte b = buffer[j];
-          if ((remainder == 0 || remainder == 4) && (b == 9 || b == 10 || b == 13 || b == 32)) continue;
+          if ((matched == 0 || matched == 4) && (b == 9 || b == 10 || b == 13 || b == 32)) continue;
           if (!open) { if (b != 123) return false; open = true; continue; }
-          if (b != trimmed[remainder]) return false;
-          if (++remainder == trimmed.Length) { remainder = 0; padding++; } } }
-      return open && remainder == 0 && padding > 0;
+          if (b != entry[matched]) return false;
+          if (++matched == entry.Length) { matched = 0; padding++; } } }
+      return open && matched == 0 && padding > 0;
     }
 
     /// <summary>Returns null on success; otherwise a message saying the file was kept.</summary>

@@ -30,11 +30,11 @@ namespace FENDANIX {
       var tiers = new[] { "Rookie", "Pro", "All-Star", "Superstar", "Elite" };
       for (int t = 0; t < tiers.Length; t++) {
         if (!level.StartsWith(tiers[t], StringComparison.OrdinalIgnoreCase)) continue;
-        int block; if (!int.TryParse(level.Substring(tiers[t].Length).Trim(), out block)) block = 1;
+        int number; if (!int.TryParse(level.Substring(tiers[t].Length).Trim(), out number)) number = 1;
         // Each tier has three cells. For example, "Pro 2" is 1*3+2-1 = 4. A missing number counts
         // as 1 and out-of-range numbers are clamped to 1..3, so indexes run 0..14 and Legend is
         // 15.
-        return t * 3 + Math.Max(1, Math.Min(3, block)) - 1;
+        return t * 3 + Math.Max(1, Math.Min(3, number)) - 1;
       }
       return -1;
     }

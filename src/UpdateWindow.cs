@@ -56,8 +56,7 @@ namespace FENDANIX
             {
                 try
                 {
-                    UpdateRelease result = await System.Threading.Tasks.Task.Run(delegate { return Updater.Check(); });
-                    release = result;
+                    release = await System.Threading.Tasks.Task.Run(delegate { return Updater.Check(); });
                     // The check can finish after the player already pressed continue or closed the
                     // window, so its result is dropped then.
                     if (finished) return;

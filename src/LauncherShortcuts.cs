@@ -29,7 +29,6 @@ using ItemsControl=System.Windows.Controls.ItemsControl;
 using KeyEventArgs=System.Windows.Input.KeyEventArgs;
 using Label=System.Windows.Controls.Label;
 using Matrix=System.Windows.Media.Matrix;
-using Differencing=System.Windows.Media.Matrix;
 using MessageBox=System.Windows.MessageBox;
 using Orientation=System.Windows.Controls.Orientation;
 using Path=System.IO.Path;
@@ -42,65 +41,6 @@ using VerticalAlignment=System.Windows.VerticalAlignment;
 
 namespace FENDANIX
 {
-    // The name pill on a card or row (the name and its tags): as wide as its text, but the name is narrowed to leave room for the tags when it does not fit
-    internal sealed class NameRow : System.Windows.Controls.Panel
-    {
-        double tags;
-
-        /// <summary>
-        /// Children[0] is the name and every later child is a tag. The total tag width is kept in
-        /// the tags field for ArrangeOverride, so Arrange relies on a Measure having run with the
-        /// same children.
-        /// </summary>
-        protected override System.Windows.Size MeasureOverride(System.Windows.Size room)
-        {
-            tags = 0;
-            var height = 0d;
-            // Tags are measured first and always at full width, because the room left for the name
-            // depends on their total.
-            for (var child = 1; child < Children.Count; child++)
-            {
-                Children[child].Measure(new System.Windows.Size(double.PositiveInfinity, room.Height));
-                tags += Children[child].DesiredSize.Width; height = Math.Max(height, Children[child].DesiredSize.Height);
-            }
-
-            if (Children.Count == 0) return new System.Windows.Size(0, 0);
-            // The name gets only what the tags leave. For example, with room 200 and tags 60 wide,
-            // the name is measured in 140, and in 0 when the tags alone exceed the room. With
-            // unbounded room the name is measured unbounded.
-            Children[0].Measure(
-                new System.Windows.Size(double.IsInfinity(room.Width) ? double.PositiveInfinity : Math.Max(0, room.Width - tags),
-                room.Height));
-            height = Math.Max(height, Children[0].DesiredSize.Height);
-            var width = Children[0].DesiredSize.Width + tags;
-            // With bounded room the panel never asks for more than it was offered, even when the
-            // tags alone are wider.
-            return new System.Windows.Size(double.IsInfinity(room.Width) ? width : Math.Min(width, room.Width), height);
-        }
-
-        protected override System.Windows.Size ArrangeOverride(System.Windows.Size size)
-        {
-            if (Children.Count == 0) return size;
-            // The name is narrowed again here because the final size can be smaller than the room
-            // it was measured in. For example, with size 180 and tags 60, a name that wanted 150
-            // is arranged in 120.
-            var nameWidth = Math.Min(Children[0].DesiredSize.Width, Math.Max(0, size.Width - tags));
-            var f = nameWidth;
-            Children[0].Arrange(new System.Windows.Rect(0, 0, nameWidth, size.Height));
-            // Tags sit directly after the name's actual width, not its desired width, so no gap
-            // opens when the name is narrowed.
-            for (var i = 1; i < Children.Count; i++)
-            {
-                var h = Children[i].DesiredSize.Width;
-                // Each tag is centred vertically in the row at its own desired height.
-                Children[i].Arrange(new System.Windows.Rect(f, (size.Height - Children[i].DesiredSize.Height) / 2, h, Children[i].DesiredSize.Height));
-                f += h;
-            }
-
-            return size;
-        }
-    }
-
     // Puts a shortcut to the launcher on the Desktop and in the Start menu, under a name that says what it launches
     public static partial class LauncherShortcuts
     {
@@ -231,18 +171,18 @@ namespace FENDANIX
 
         static void RemoveOld(string directory, string exe) => RemoveIfOurs(Path.Combine(directory, OldName), exe);
 
-        static void RemoveIfOurs(string old, string exe)
+        static void RemoveIfOurs(string link, string exe)
         {
             // A file that cannot be loaded as a shortcut returns before deletion, so only a
             // shortcut whose target matches is ever removed.
-            if (!File.Exists(old)) return;
+            if (!File.Exists(link)) return;
             var shell = new ShellLink();
             var target = "";
             try
             {
                 var file = (System.Runtime.InteropServices.ComTypes.IPersistFile)shell;
                 // The COM object is released in the finally block even on the early return.
-                file.Load(old, 0 /* STGM_READ */);
+                file.Load(link, 0 /* STGM_READ */);
                 var path = new StringBuilder(32768);
                 ((IShellLinkW)shell).GetPath(path, path.Capacity, IntPtr.Zero, 4 /* SLGP_RAWPATH */);
                 target = path.ToString();
@@ -257,8 +197,8 @@ namespace FENDANIX
                 // error.
                 try
                 {
-                    File.Delete(old);
-                    SHChangeNotify(0x00000004 /* SHCNE_DELETE */, 0x0005 /* SHCNF_PATHW */, old, IntPtr.Zero);
+                    File.Delete(link);
+                    SHChangeNotify(0x00000004 /* SHCNE_DELETE */, 0x0005 /* SHCNF_PATHW */, link, IntPtr.Zero);
                 }
                 catch (IOException) { }
                 catch (UnauthorizedAccessException) { }

@@ -205,9 +205,9 @@ namespace FENDANIX
                     parkPicker.Children.Add(none);
                 }
             }
-            // On step 5, continuing is allowed when already queued. Otherwise it needs no downtime
+            // On Play, continuing is allowed when already queued. Otherwise it needs no downtime
             // and a game, plus either no park data yet or a chosen park that is online.
-            if (step == 5)
+            if (step == Play)
                 next.Enabled = queued || downtime == null && game != null && (live == null || live.Servers == null || SelectedPark() != null && SelectedPark().Online);
             ShowServerBox();
             DrawRegions();
@@ -260,8 +260,8 @@ namespace FENDANIX
             });
 
             var tries = new StackPanel();
-            // The connection test is reached through step 3 and is not run here.
-            tries.Children.Add(TryCard("M3,12 h4 l3,8 l4,-16 l3,8 h4", "Connection test", "Checks that this PC can reach the FENDANIX server.", "Run", () => Show(3)));
+            // The connection test is reached through the Test step and is not run here.
+            tries.Children.Add(TryCard(Ui.IcPulse, "Connection test", "Checks that this PC can reach the FENDANIX server.", "Run", () => Show(Test)));
             tries.Children.Add(TryCard(IcReport, "Report a problem", "Copies versions, game and last errors to paste in support.", "Report", ReportProblem));
             Grid.SetColumn(tries, 2);
             grid.Children.Add(tries);
@@ -347,11 +347,11 @@ namespace FENDANIX
             check.Click = () =>
             {
                 // Re-checks the same facts as the label when clicked, so a status that changed
-                // since the page was built still leads to linking on page 0 rather than a role
+                // since the page was built still leads to linking on Account rather than a role
                 // check.
                 if (statusKnown && live != null && live.HasDiscord && !live.DiscordLinked)
                 {
-                    Show(0);
+                    Show(Account);
                     return;
                 }
                 DoCheckRole();
@@ -405,7 +405,7 @@ namespace FENDANIX
             plusText.Children.Add(Ui.T(member ? "Active, from your Discord role." : "Supports the servers. A role in the FENDANIX Discord.", 12, Ui.Sub, false));
             Grid.SetColumn(plusText, 1);
             plus.Children.Add(plusText);
-            UIElement plusAction = member ? (UIElement)ActivePill() : GetButton("Get TB+");
+            UIElement plusAction = member ? ActivePill() : GetButton("Get TB+");
             Grid.SetColumn(plusAction, 2);
             plus.Children.Add(plusAction);
             var plusCard = new Border { Child = plus, Margin = Ui.Th(0, 14, 0, 0), Padding = Ui.Th(16, 12, 12, 12), CornerRadius = new CornerRadius(14), Background = Ui.Glass, BorderBrush = member ? Ui.B("#8C5FD38D") : Ui.GlassEdge, BorderThickness = new Thickness(1) };
