@@ -12,7 +12,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Documents;
-using MForms = System.Windows.Forms;
+using Forms = System.Windows.Forms;
 
 #pragma warning disable 4014
 namespace FENDANIX {
@@ -363,13 +363,13 @@ namespace FENDANIX {
     }
 
     void BrowseForGame() {
-      using (var d = new MForms.OpenFileDialog()) {
+      using (var d = new Forms.OpenFileDialog()) {
         d.Title = "Open your NBA 2K21 folder and pick NBA2K21.exe";
         d.Filter = "NBA 2K21 (NBA2K21.exe)|NBA2K21.exe";
         d.CheckFileExists = true;
         var guesses = new[] { game != null ? game.Dir : null, @"C:\Program Files\Epic Games", @"C:\Program Files (x86)\Steam\steamapps\common" };
         foreach (var g in guesses) if (!string.IsNullOrEmpty(g) && Directory.Exists(g)) { d.InitialDirectory = g; break; }
-        if (d.ShowDialog() != MForms.DialogResult.OK) return;
+        if (d.ShowDialog() != Forms.DialogResult.OK) return;
         var picked = GameFinder.FromFolder(d.FileName);
         if (picked == null) { Say("That isn't NBA2K21.exe. Open the NBA 2K21 folder and pick NBA2K21.exe.", false); return; }
         game = picked;
