@@ -74,7 +74,7 @@ namespace FENDANIX
                 Oops(e.Exception);
             };
             // With --shot or --skip-update the update check is skipped and the hub opens directly.
-            Window first = plain ? (Window)new MainWindow(args) : new UpdateWindow(args);
+            Window first = plain ? new MainWindow(args) : new UpdateWindow(args);
             app.Run(first);
         }
 
